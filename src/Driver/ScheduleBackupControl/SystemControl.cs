@@ -359,7 +359,7 @@ namespace ScheduleBackupControl
                 TTUnit.m_lstEvtType.Add(RECORD_TYPE.VIDEO_LOSS);
         }
 
-        public static void SetNullData(CameraProgressTimeTableUnit TTUnit, List<ManagedScheduleInfo> lstNull, int hour, int nTrackID, int DateOfWeek, int dst, bool IsTodayDST)
+        public static void SetNullData(CameraProgressTimeTableUnit TTUnit, List<ManagedScheduleInfo> lstNull, int hour, int nTrackID, int DateOfWeek, int dst, bool IsTodayDST = false)
         {
             int index = -1;
             for (int j = 0; j < TTUnit.m_lstOneDayItem[DateOfWeek].m_lstTrackIDItem.Count; j++)
@@ -386,7 +386,7 @@ namespace ScheduleBackupControl
             }
             TTUnit.SetNullDateTime(DateOfWeek, nTrackID, IsTodayDST, dst, lstNullTime);
         }
-        public static List<ManagedScheduleInfo> GetNullTimelineInfo(CommonLib.Control.SearchTime search, int hour, int dst, bool IsTodayDST)
+        public static List<ManagedScheduleInfo> GetNullTimelineInfo(CommonLib.Control.SearchTime search, int hour, int dst, bool IsTodayDST = false)
         {
             List<ManagedScheduleInfo> lstSchedule = new List<ManagedScheduleInfo>();
 
