@@ -309,7 +309,6 @@ namespace CommonLib
     public class MediaObj
     {
         public Guid m_Uuid;
-        public uint m_nMediaID;
         public List<MediaFrame> m_lstFrame = new List<MediaFrame>();
     }
 

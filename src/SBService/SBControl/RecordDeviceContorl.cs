@@ -1373,6 +1373,7 @@ namespace ScheduleBackupControl
 				this.m_thTimeline.Join();
 				this.m_thTimeline = null;
 			}
+			this.m_bFinishMadeNasDrive = false;
 			this.m_MediaCheckTimer.Stop();
 			this.Req_MediaClose();
 			if (this.TTUnit.m_nRecStatus != REC_STATUS.ERROR_NO_HDD)

@@ -1,0 +1,256 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using CommonLib;
+using SBCommonLib;
+
+namespace ScheduleBackupControl
+{
+    /// <summary>A stretch of one camera's recorded time to copy into one file.</summary>
+    internal class BackupUnit
+    {
+        public SYSTEM_TIME startRecTime;
+        public SYSTEM_TIME endRecTime;
+        public Guid nUID;
+        public string m_strCameraCHName = "";
+        public Guid m_ParentUID;
+        public RECORD_FILE_TYPE nBackupType;
+        public string strPath = "";
+        public REC_STATUS CurrentRequest;
+
+        public BackupUnit Copy()
+        {
+            return (BackupUnit)MemberwiseClone();
+        }
+    }
+
+    /// <summary>The media asked of the recorder for one hour block of a day.</summary>
+    internal class MediaBackupUnit
+    {
+        public SYSTEM_TIME MediaStartTime;
+        public SYSTEM_TIME MediaEndTime;
+        public uint m_nTotalBackupUnitTime;
+        public bool FlagDuplicateRange;
+        public Guid m_nUID;
+        public Guid m_nCamUID;
+    }
+
+    internal class MediaQueue
+    {
+        private List<MediaBackupUnit> m_lstUnit = new List<MediaBackupUnit>();
+
+        /// <summary>A media unit for the hours from nStartHour to nEndHour (24: to 23:59:59) of the day.</summary>
+        public MediaBackupUnit SetMediaOpenTime(DateTime dtDay, int nStartHour, int nEndHour, int nStartDST, int nEndDST, Guid nDeviceUID, Guid nCameraUID)
+        {
+            MediaBackupUnit pUnit = new MediaBackupUnit();
+            pUnit.MediaStartTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nStartHour, 0, 0, nStartDST);
+            if (nEndHour == 24)
+            {
+                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, 23, 59, 59, nEndDST);
+            }
+            else
+            {
+                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nEndHour, 0, 0, nEndDST);
+            }
+            pUnit.m_nUID = nDeviceUID;
+            pUnit.m_nCamUID = nCameraUID;
+            return pUnit;
+        }
+
+        public void Push(MediaBackupUnit pUnit)
+        {
+            lock (m_lstUnit)
+            {
+                m_lstUnit.Add(pUnit);
+            }
+        }
+
+        public MediaBackupUnit Pop()
+        {
+            lock (m_lstUnit)
+            {
+                if (m_lstUnit.Count == 0)
+                {
+                    return null;
+                }
+                MediaBackupUnit pUnit = m_lstUnit[0];
+                m_lstUnit.RemoveAt(0);
+                return pUnit;
+            }
+        }
+
+        public void InsertFrontQueue(MediaBackupUnit pUnit)
+        {
+            lock (m_lstUnit)
+            {
+                m_lstUnit.Insert(0, pUnit);
+            }
+        }
+
+        public bool HasItems()
+        {
+            return QueueCount() > 0;
+        }
+
+        public int QueueCount()
+        {
+            lock (m_lstUnit)
+            {
+                return m_lstUnit.Count;
+            }
+        }
+
+        public void QueueClear()
+        {
+            lock (m_lstUnit)
+            {
+                m_lstUnit.Clear();
+            }
+        }
+    }
+
+    /// <summary>Which seconds of one hour may be copied: m_bTable[minute][second].</summary>
+    internal class CanIRecord
+    {
+        public bool[][] m_bTable = new bool[60][];
+
+        public CanIRecord()
+        {
+            for (int nMinute = 0; nMinute < 60; nMinute++)
+            {
+                m_bTable[nMinute] = new bool[60];
+            }
+        }
+
+        /// <summary>
+        /// Marks each second inside a schedule range and inside a backup unit that the progress table does not hold yet.
+        /// nHour 24 is the hour a DST change repeats.
+        /// </summary>
+        public void SetData(List<ManagedScheduleInfo> lstSchedule, CameraProgressTimeTableUnit pProgress, int nHour, int nDateOfWeek, int nTrackID, int nDST, bool bIsTodayDST, List<BackupUnit> lstBackupUnit)
+        {
+            List<CameraProgressTimeTableUnit.DailyItem.ProgressItem> lstProgress = new List<CameraProgressTimeTableUnit.DailyItem.ProgressItem>();
+            CameraProgressTimeTableUnit.TrackIDItem pTrack = pProgress.m_lstOneDayItem[nDateOfWeek].m_lstTrackIDItem.Find(x => x.m_nTrackID == nTrackID);
+            if (pTrack != null && nHour < pTrack.m_DailyItem.m_lstHourlyItem.Count)
+            {
+                lstProgress = pTrack.m_DailyItem.m_lstHourlyItem[nHour].m_lstProgressItem;
+            }
+
+            for (int nMinute = 0; nMinute < 60; nMinute++)
+            {
+                for (int nSecond = 0; nSecond < 60; nSecond++)
+                {
+                    int nPos = nMinute * 60 + nSecond;
+                    m_bTable[nMinute][nSecond] = lstSchedule.Exists(x => x.StartTime.Minute * 60 + x.StartTime.Second <= nPos && nPos <= x.EndTime.Minute * 60 + x.EndTime.Second)
+                        && lstBackupUnit.Exists(x => x.startRecTime.TimeOfDay <= x.startRecTime.wHour * 3600 + nPos && x.startRecTime.wHour * 3600 + nPos <= x.endRecTime.TimeOfDay)
+                        && !lstProgress.Exists(x => x.dtStart.wMinute * 60 + x.dtStart.wSecond <= nPos && nPos <= x.dtEnd.wMinute * 60 + x.dtEnd.wSecond);
+                }
+            }
+        }
+    }
+
+    /// <summary>The backup units of a device's search, with the media asked for them and the seconds they may copy.</summary>
+    internal class ScheduleQueue
+    {
+        private List<BackupUnit> m_lstBackupUnit = new List<BackupUnit>();
+
+        public Guid m_nParentUID;
+        public Guid m_nCurrentDeviceUID;
+        public MediaQueue m_MediaQueue = new MediaQueue();
+        public CanIRecord[] m_CanIRecord = new CanIRecord[25];
+        public Hashtable m_ListCameraCH = new Hashtable();
+
+        public ScheduleQueue()
+        {
+            for (int i = 0; i < m_CanIRecord.Length; i++)
+            {
+                m_CanIRecord[i] = new CanIRecord();
+            }
+        }
+
+        public void Init()
+        {
+            QueueClear();
+            m_MediaQueue.QueueClear();
+            m_ListCameraCH.Clear();
+            m_nCurrentDeviceUID = Guid.Empty;
+            for (int i = 0; i < m_CanIRecord.Length; i++)
+            {
+                m_CanIRecord[i] = new CanIRecord();
+            }
+        }
+
+        /// <summary>A record type that holds video.</summary>
+        public bool IsAbleEventCondition(RECORD_TYPE nRecType)
+        {
+            return nRecType != RECORD_TYPE.NONE;
+        }
+
+        public void PushBackupUnit(BackupUnit pUnit)
+        {
+            lock (m_lstBackupUnit)
+            {
+                m_lstBackupUnit.Add(pUnit);
+            }
+        }
+
+        public BackupUnit PopBackupUnit()
+        {
+            lock (m_lstBackupUnit)
+            {
+                if (m_lstBackupUnit.Count == 0)
+                {
+                    return null;
+                }
+                BackupUnit pUnit = m_lstBackupUnit[0];
+                m_lstBackupUnit.RemoveAt(0);
+                return pUnit;
+            }
+        }
+
+        public void InsertFrontQueue(BackupUnit pUnit)
+        {
+            lock (m_lstBackupUnit)
+            {
+                m_lstBackupUnit.Insert(0, pUnit);
+            }
+        }
+
+        public bool HasItems()
+        {
+            return GetQueueCount() > 0;
+        }
+
+        public int GetQueueCount()
+        {
+            lock (m_lstBackupUnit)
+            {
+                return m_lstBackupUnit.Count;
+            }
+        }
+
+        public void SetQueue(Queue<BackupUnit> queue)
+        {
+            lock (m_lstBackupUnit)
+            {
+                m_lstBackupUnit.Clear();
+                m_lstBackupUnit.AddRange(queue);
+            }
+        }
+
+        public void QueueClear()
+        {
+            lock (m_lstBackupUnit)
+            {
+                m_lstBackupUnit.Clear();
+            }
+        }
+
+        public bool IsRemainCameraUID(Guid nCameraUID)
+        {
+            lock (m_lstBackupUnit)
+            {
+                return m_lstBackupUnit.Exists(x => x.nUID == nCameraUID);
+            }
+        }
+    }
+}
