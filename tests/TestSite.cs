@@ -168,7 +168,7 @@ namespace Tests
             SystemControl.RegisterCallBack(Log);
             m_Control = new BackupControl();
             m_Control.StartService();
-            WaitFor(() => Controls.Count == nControls && Controls.TrueForAll(x => x.GoFlag), "the record controls to start");
+            WaitFor(() => Controls.Count == nControls && Controls.TrueForAll(x => x.TTUnit.GetScheduleInfo == null || x.TTUnit.m_nRecStatus != REC_STATUS.READY), "the record controls to start");
         }
 
         private void Log(string strMsg)
@@ -281,6 +281,8 @@ namespace Tests
                 m_Control.Release();
             }
             SystemControl.RegisterCallBack(null);
+            if (Environment.GetEnvironmentVariable("SBTEST_LOG") != null) File.WriteAllLines(Environment.GetEnvironmentVariable("SBTEST_LOG"), m_lstLog);
+            SystemControl.m_bIsViewCamName2 = false;
             try
             {
                 Directory.Delete(m_strFolder, true);

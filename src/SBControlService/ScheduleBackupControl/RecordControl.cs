@@ -415,9 +415,9 @@ namespace ScheduleBackupControl
         /// </summary>
         public void PauseService()
         {
-            TTUnit.m_nRecStatus = REC_STATUS.PAUSE;
-
             m_RecDeviceCtrl.StopBackup();
+
+            TTUnit.m_nRecStatus = REC_STATUS.PAUSE;
         }
 
         public void ResumeService()

@@ -7,8 +7,8 @@ namespace ScheduleBackupControl
     partial class BackupControlCentre
     {
         /// <summary>
-        /// Starts every record control that is not running and whose current camera is ready and has a schedule,
-        /// giving its cameras the backup list's schedule window where they have none.
+        /// Starts every record control that is not running and whose current camera has a schedule and is ready (or
+        /// reset for a new window), giving its cameras the backup list's schedule window where they have none.
         /// </summary>
         void ControlRecCtrl()
         {
@@ -18,7 +18,7 @@ namespace ScheduleBackupControl
                 {
                     RecordControl RecCtrl = m_ListRecControl[i];
                     CameraTimeTableUnit TimeUnit = RecCtrl.TTUnit;
-                    if (RecCtrl.GoFlag || TimeUnit.m_nRecStatus != REC_STATUS.READY || TimeUnit.GetScheduleInfo == null)
+                    if (RecCtrl.GoFlag || (TimeUnit.m_nRecStatus != REC_STATUS.READY && TimeUnit.m_nRecStatus != REC_STATUS.NONE) || TimeUnit.GetScheduleInfo == null)
                     {
                         continue;
                     }
@@ -36,6 +36,7 @@ namespace ScheduleBackupControl
                     }
 
                     SystemControl.SetArrayDeviceTimeTable(TimeUnit.GetScheduleInfo, ref TimeUnit);
+                    RecCtrl.m_RecDeviceCtrl.ResetRecordDeviceControl(ref TimeUnit);
                     RecCtrl.StartService();
                 }
             }

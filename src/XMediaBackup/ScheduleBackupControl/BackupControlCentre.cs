@@ -778,6 +778,7 @@ namespace ScheduleBackupControl
                         m_ListRecControl[i].InitTTUnitIndex();
                         CameraTimeTableUnit TimeUnit = m_ListRecControl[i].TTUnit;
                         SystemControl.SetArrayDeviceTimeTable(m_ListRecControl[i].TTUnit.GetScheduleInfo, ref TimeUnit);
+                        m_ListRecControl[i].m_RecDeviceCtrl.ResetRecordDeviceControl(ref TimeUnit);
                         m_ListRecControl[i].StartService();
                     }
                 }
