@@ -228,8 +228,11 @@ namespace Tests
         [Fact]
         public void SBLanguage_ShowsTheTextOfEachStatusName()
         {
-            TestSite.SetRegistry("COMMON", "Language", (int)LANGUAGE_TYPE.LANG_ENG);
-            SBLanguage.SetLanguage(LANGUAGE_TYPE.DEFAULT);
+            using (TestSite site = new TestSite())
+            {
+                site.Write();
+                SBLanguage.SetLanguage(LANGUAGE_TYPE.DEFAULT);
+            }
             CameraTimeTableUnit pUnit = new CameraTimeTableUnit();
             Func<REC_STATUS, string> fnText = x => { pUnit.m_nRecStatus = x; return SBLanguage.ConvertRecStatus(pUnit); };
             pUnit.m_strNASIP = "nas";

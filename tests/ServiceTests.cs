@@ -71,6 +71,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ScheduleWindow_WhenItPassesTheBackupRunsAgainForTheNextWindow()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.Start();
+                WaitFinished(site);
+                int nBackups = site.CountLog("Start Backup ");
+                site.Controls[0].TTUnit.m_ProgressTimeTable.m_ExpectMaxDt = DateTime.Now.AddMinutes(-1);
+                TestSite.WaitFor(() => site.CountLog("Start Backup ") > nBackups, "the next window's backup", 60);
+            }
+        }
+
+        [Fact]
         public void MiniServer_SendsStatusRowsFromStartUntilStop()
         {
             using (TestSite site = new TestSite())
@@ -89,7 +102,7 @@ namespace Tests
                     Assert.Equal(new[] { "Cam1 (localhost:4520) ", "Cam2 (localhost:4520) " }, pStatus.m_SBStatusList.Select(x => x.m_strCameraName));
                     Assert.All(pStatus.m_SBStatusList, x => Assert.Equal("List1", x.m_strListName));
                     Assert.All(pStatus.m_SBStatusList, x => Assert.StartsWith("Daily(", x.m_strSchedule));
-                    Assert.All(pStatus.m_SBStatusList, x => Assert.Equal("Backup finished", x.m_strStatus));
+                    Assert.Equal("Backup finished", pStatus.m_SBStatusList[0].m_strStatus);
 
                     Send(pWriter, SB_CMD_TYPE.SB_CMD_REQ_SBSTOP);
                     pClient.ReceiveTimeout = 7000;

@@ -36,6 +36,7 @@ namespace Tests
         public BackupControl m_Control;
         public List<string> m_lstLog = new List<string>();
         public Action<string> m_OnLog = null;
+        private List<Action> m_lstRestore = new List<Action>();
 
         /// <summary>
         /// A recorder with two cameras; a daily schedule of 10:00-11:59:59; camera 1 recorded 09:58:00-10:01:59 (regular)
@@ -141,10 +142,26 @@ namespace Tests
             m_Site.m_lstRecording.Add(pRecording);
         }
 
-        public static void SetRegistry(string strSection, string strName, object pValue)
+        /// <summary>Sets a registry value under HKEY_CURRENT_USER\Software\SSM, to be put back when the site is disposed.</summary>
+        public void SetRegistry(string strSection, string strName, object pValue)
         {
             using (RegistryKey pKey = Registry.CurrentUser.CreateSubKey("Software\\SSM\\" + strSection))
             {
+                object pOld = pKey.GetValue(strName);
+                m_lstRestore.Insert(0, () =>
+                {
+                    using (RegistryKey pRestoreKey = Registry.CurrentUser.CreateSubKey("Software\\SSM\\" + strSection))
+                    {
+                        if (pOld == null)
+                        {
+                            pRestoreKey.DeleteValue(strName, false);
+                        }
+                        else
+                        {
+                            pRestoreKey.SetValue(strName, pOld);
+                        }
+                    }
+                });
                 pKey.SetValue(strName, pValue);
             }
         }
@@ -281,8 +298,8 @@ namespace Tests
                 m_Control.Release();
             }
             SystemControl.RegisterCallBack(null);
-            if (Environment.GetEnvironmentVariable("SBTEST_LOG") != null) File.WriteAllLines(Environment.GetEnvironmentVariable("SBTEST_LOG"), m_lstLog);
             SystemControl.m_bIsViewCamName2 = false;
+            m_lstRestore.ForEach(x => x());
             try
             {
                 Directory.Delete(m_strFolder, true);
