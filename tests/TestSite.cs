@@ -45,6 +45,7 @@ namespace Tests
         public TestSite()
         {
             Directory.CreateDirectory(NasFolder);
+            XTile.NasCtrlClass.DeleteNetUsetExecute("Z:");
             User pUser = new User();
             pUser.Uuid = Guid.NewGuid();
             pUser.m_strUserID = "admin";
