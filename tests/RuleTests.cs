@@ -63,9 +63,11 @@ namespace Tests
         }
 
         [Fact]
-        public void Queues_PopInsertedFrontFirstThenInOrder_NullWhenEmpty()
+        public void Queues_PopInsertedFrontFirstThenInOrder_NullWhenEmpty_AndTakeOnlyRecordTypesWithVideo()
         {
             ScheduleQueue pQueue = new ScheduleQueue();
+            Assert.False(pQueue.IsAbleEventCondition(RECORD_TYPE.NONE));
+            Assert.True(pQueue.IsAbleEventCondition(RECORD_TYPE.MOTION));
             BackupUnit[] arrUnit = { new BackupUnit(), new BackupUnit(), new BackupUnit() };
             pQueue.PushBackupUnit(arrUnit[1]);
             pQueue.PushBackupUnit(arrUnit[2]);
