@@ -21,14 +21,35 @@ namespace Tests
     {
         private const string START_MARK = "m_DeviceListCtrl.StartService(); 시작";
 
-        private static void Send(StreamWriter pWriter, SB_CMD_TYPE nCmd, int nResType = 0)
+        /// <summary>A configuration client of the mini server.</summary>
+        private sealed class Client : IDisposable
         {
-            pWriter.WriteLine("<SBRequest><m_nCmdType>" + nCmd + "</m_nCmdType><m_nResType>" + nResType + "</m_nResType></SBRequest>");
-        }
+            public TcpClient m_Client = new TcpClient("localhost", TestSite.PORT);
+            private StreamReader m_Reader;
+            private StreamWriter m_Writer;
 
-        private static SBRequest Receive(StreamReader pReader)
-        {
-            return (SBRequest)new XmlSerializer(typeof(SBRequest)).Deserialize(new StringReader(pReader.ReadLine()));
+            public Client()
+            {
+                m_Client.ReceiveTimeout = 20000;
+                m_Reader = new StreamReader(m_Client.GetStream());
+                m_Writer = new StreamWriter(m_Client.GetStream());
+                m_Writer.AutoFlush = true;
+            }
+
+            public void Send(SB_CMD_TYPE nCmd, int nResType = 0)
+            {
+                m_Writer.WriteLine("<SBRequest><m_nCmdType>" + nCmd + "</m_nCmdType><m_nResType>" + nResType + "</m_nResType></SBRequest>");
+            }
+
+            public SBRequest Receive()
+            {
+                return (SBRequest)new XmlSerializer(typeof(SBRequest)).Deserialize(new StringReader(m_Reader.ReadLine()));
+            }
+
+            public void Dispose()
+            {
+                m_Client.Close();
+            }
         }
 
         private static EventObj NewEvent(EVENT_TYPE nCommand, SUB_EVENT_TYPE nSubCommand, Guid Uuid)
@@ -90,23 +111,20 @@ namespace Tests
             {
                 site.Start();
                 WaitFinished(site);
-                using (TcpClient pClient = TestSite.Connect())
+                using (Client pClient = new Client())
                 {
-                    StreamReader pReader = new StreamReader(pClient.GetStream());
-                    StreamWriter pWriter = new StreamWriter(pClient.GetStream());
-                    pWriter.AutoFlush = true;
 
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_REQ_SBSTART);
-                    SBRequest pStatus = Receive(pReader);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_REQ_SBSTART);
+                    SBRequest pStatus = pClient.Receive();
                     Assert.Equal(SB_CMD_TYPE.REQUEST, pStatus.m_nCmdType);
                     Assert.Equal(new[] { "Cam1 (localhost:4520) ", "Cam2 (localhost:4520) " }, pStatus.m_SBStatusList.Select(x => x.m_strCameraName));
                     Assert.All(pStatus.m_SBStatusList, x => Assert.Equal("List1", x.m_strListName));
                     Assert.All(pStatus.m_SBStatusList, x => Assert.StartsWith("Daily(", x.m_strSchedule));
                     Assert.Equal("Backup finished", pStatus.m_SBStatusList[0].m_strStatus);
 
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_REQ_SBSTOP);
-                    pClient.ReceiveTimeout = 7000;
-                    Assert.Throws<IOException>(() => pReader.ReadLine());
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_REQ_SBSTOP);
+                    pClient.m_Client.ReceiveTimeout = 7000;
+                    Assert.Throws<IOException>(() => pClient.Receive());
                 }
             }
         }
@@ -118,29 +136,26 @@ namespace Tests
             {
                 site.Start();
                 WaitFinished(site);
-                using (TcpClient pClient = TestSite.Connect())
+                using (Client pClient = new Client())
                 {
-                    StreamReader pReader = new StreamReader(pClient.GetStream());
-                    StreamWriter pWriter = new StreamWriter(pClient.GetStream());
-                    pWriter.AutoFlush = true;
 
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_USER_CHANGE_LANGUAGE, (int)LANGUAGE_TYPE.KOREAN);
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_UPDATE_OPTION, 1);
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_REQ_SBSTART);
-                    SBStatusList pRow = Receive(pReader).m_SBStatusList[0];
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_USER_CHANGE_LANGUAGE, (int)LANGUAGE_TYPE.KOREAN);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_UPDATE_OPTION, 1);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_REQ_SBSTART);
+                    SBStatusList pRow = pClient.Receive().m_SBStatusList[0];
                     Assert.Equal("Entrance (localhost:4520) ", pRow.m_strCameraName);
                     Assert.Equal("백업 완료", pRow.m_strStatus);
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_REQ_SBSTOP);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_REQ_SBSTOP);
 
                     RecordControl pBefore = site.Controls[0];
                     int nStarts = site.CountLog(START_MARK);
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_RESTART_CMS);
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_RESTART_CMS);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_RESTART_CMS);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_RESTART_CMS);
                     TestSite.WaitFor(() => site.Controls.Count == 1 && site.Controls[0] != pBefore, "the restart");
                     Thread.Sleep(6000);
                     Assert.Equal(nStarts + 1, site.CountLog(START_MARK));
 
-                    Send(pWriter, SB_CMD_TYPE.SB_CMD_SCHEDULEBACKUP_INIT);
+                    pClient.Send(SB_CMD_TYPE.SB_CMD_SCHEDULEBACKUP_INIT);
                     TestSite.WaitFor(() => site.CountLog(START_MARK) == nStarts + 2, "the re-init");
                     Assert.Equal(LANGUAGE_TYPE.LANG_ENG, SBLanguage.m_nLngType);
                 }
@@ -273,7 +288,7 @@ namespace Tests
                 Assert.Empty(site.Controls);
                 site.m_Control.Release();
                 site.m_Control = null;
-                Assert.Throws<SocketException>(() => TestSite.Connect());
+                Assert.Throws<SocketException>(() => new Client());
             }
         }
 

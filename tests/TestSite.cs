@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using CommonLib;
@@ -283,13 +282,6 @@ namespace Tests
             HoldSearchAuthority(true);
             m_Control.StartService();
             WaitFor(() => Controls.Count == 1 && Controls[0].TTUnit.m_nRecStatus == REC_STATUS.SEARCH_AUTH_FAIL, "the search authority to be refused");
-        }
-
-        public static TcpClient Connect()
-        {
-            TcpClient pClient = new TcpClient("localhost", PORT);
-            pClient.ReceiveTimeout = 20000;
-            return pClient;
         }
 
         public void Dispose()

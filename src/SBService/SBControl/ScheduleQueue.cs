@@ -35,29 +35,12 @@ namespace ScheduleBackupControl
         public Guid m_nCamUID;
     }
 
-    internal class MediaQueue
+    /// <summary>A queue the backup threads share: taken from the front, put at the back or back at the front.</summary>
+    internal class UnitQueue<T> where T : class
     {
-        private List<MediaBackupUnit> m_lstUnit = new List<MediaBackupUnit>();
+        protected List<T> m_lstUnit = new List<T>();
 
-        /// <summary>A media unit for the hours from nStartHour to nEndHour (24: to 23:59:59) of the day.</summary>
-        public MediaBackupUnit SetMediaOpenTime(DateTime dtDay, int nStartHour, int nEndHour, int nStartDST, int nEndDST, Guid nDeviceUID, Guid nCameraUID)
-        {
-            MediaBackupUnit pUnit = new MediaBackupUnit();
-            pUnit.MediaStartTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nStartHour, 0, 0, nStartDST);
-            if (nEndHour == 24)
-            {
-                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, 23, 59, 59, nEndDST);
-            }
-            else
-            {
-                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nEndHour, 0, 0, nEndDST);
-            }
-            pUnit.m_nUID = nDeviceUID;
-            pUnit.m_nCamUID = nCameraUID;
-            return pUnit;
-        }
-
-        public void Push(MediaBackupUnit pUnit)
+        public void Push(T pUnit)
         {
             lock (m_lstUnit)
             {
@@ -65,7 +48,8 @@ namespace ScheduleBackupControl
             }
         }
 
-        public MediaBackupUnit Pop()
+        /// <summary>The first unit; null when there is none.</summary>
+        public T Pop()
         {
             lock (m_lstUnit)
             {
@@ -73,13 +57,13 @@ namespace ScheduleBackupControl
                 {
                     return null;
                 }
-                MediaBackupUnit pUnit = m_lstUnit[0];
+                T pUnit = m_lstUnit[0];
                 m_lstUnit.RemoveAt(0);
                 return pUnit;
             }
         }
 
-        public void InsertFrontQueue(MediaBackupUnit pUnit)
+        public void InsertFrontQueue(T pUnit)
         {
             lock (m_lstUnit)
             {
@@ -106,6 +90,27 @@ namespace ScheduleBackupControl
             {
                 m_lstUnit.Clear();
             }
+        }
+    }
+
+    internal class MediaQueue : UnitQueue<MediaBackupUnit>
+    {
+        /// <summary>A media unit for the hours from nStartHour to nEndHour (24: to 23:59:59) of the day.</summary>
+        public MediaBackupUnit SetMediaOpenTime(DateTime dtDay, int nStartHour, int nEndHour, int nStartDST, int nEndDST, Guid nDeviceUID, Guid nCameraUID)
+        {
+            MediaBackupUnit pUnit = new MediaBackupUnit();
+            pUnit.MediaStartTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nStartHour, 0, 0, nStartDST);
+            if (nEndHour == 24)
+            {
+                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, 23, 59, 59, nEndDST);
+            }
+            else
+            {
+                pUnit.MediaEndTime = new SYSTEM_TIME(dtDay.Year, dtDay.Month, dtDay.Day, nEndHour, 0, 0, nEndDST);
+            }
+            pUnit.m_nUID = nDeviceUID;
+            pUnit.m_nCamUID = nCameraUID;
+            return pUnit;
         }
     }
 
@@ -149,10 +154,8 @@ namespace ScheduleBackupControl
     }
 
     /// <summary>The backup units of a device's search, with the media asked for them and the seconds they may copy.</summary>
-    internal class ScheduleQueue
+    internal class ScheduleQueue : UnitQueue<BackupUnit>
     {
-        private List<BackupUnit> m_lstBackupUnit = new List<BackupUnit>();
-
         public Guid m_nParentUID;
         public Guid m_nCurrentDeviceUID;
         public MediaQueue m_MediaQueue = new MediaQueue();
@@ -187,69 +190,33 @@ namespace ScheduleBackupControl
 
         public void PushBackupUnit(BackupUnit pUnit)
         {
-            lock (m_lstBackupUnit)
-            {
-                m_lstBackupUnit.Add(pUnit);
-            }
+            Push(pUnit);
         }
 
         public BackupUnit PopBackupUnit()
         {
-            lock (m_lstBackupUnit)
-            {
-                if (m_lstBackupUnit.Count == 0)
-                {
-                    return null;
-                }
-                BackupUnit pUnit = m_lstBackupUnit[0];
-                m_lstBackupUnit.RemoveAt(0);
-                return pUnit;
-            }
-        }
-
-        public void InsertFrontQueue(BackupUnit pUnit)
-        {
-            lock (m_lstBackupUnit)
-            {
-                m_lstBackupUnit.Insert(0, pUnit);
-            }
-        }
-
-        public bool HasItems()
-        {
-            return GetQueueCount() > 0;
+            return Pop();
         }
 
         public int GetQueueCount()
         {
-            lock (m_lstBackupUnit)
-            {
-                return m_lstBackupUnit.Count;
-            }
+            return QueueCount();
         }
 
         public void SetQueue(Queue<BackupUnit> queue)
         {
-            lock (m_lstBackupUnit)
+            lock (m_lstUnit)
             {
-                m_lstBackupUnit.Clear();
-                m_lstBackupUnit.AddRange(queue);
-            }
-        }
-
-        public void QueueClear()
-        {
-            lock (m_lstBackupUnit)
-            {
-                m_lstBackupUnit.Clear();
+                m_lstUnit.Clear();
+                m_lstUnit.AddRange(queue);
             }
         }
 
         public bool IsRemainCameraUID(Guid nCameraUID)
         {
-            lock (m_lstBackupUnit)
+            lock (m_lstUnit)
             {
-                return m_lstBackupUnit.Exists(x => x.nUID == nCameraUID);
+                return m_lstUnit.Exists(x => x.nUID == nCameraUID);
             }
         }
     }
