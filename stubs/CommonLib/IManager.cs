@@ -61,15 +61,6 @@ namespace CommonLib.IManager
             }
         }
 
-        /// <summary>Every input this manager accepted.</summary>
-        public List<IManInput> GetAcceptedInputs()
-        {
-            lock (m_lstInputSink)
-            {
-                return m_lstInputSink.FindAll(x => x.m_Input != null).ConvertAll(x => x.m_Input);
-            }
-        }
-
         public virtual int AcceptInput(IManInput Input)
         {
             IManInputSink pInputSink = new IManInputSink(this, Input.ManType);
