@@ -101,6 +101,7 @@ namespace ScheduleBackupControl
 
         public void Res_Login(RequestObj ResObj)
         {
+            SystemControl.PrintDebug("CMS login " + ResObj.m_nResCode);
             if (ResObj.m_nResCode == RES_CODE.SUCCESS)
             {
                 ScheduleBackupStatus.Instance.SetStatus(SCHEDULE_BACKUP_STATUS.USER_LOGIN_SUCCESS);
