@@ -13,32 +13,12 @@ namespace ScheduleBackupControl
     /// </summary>
     internal abstract class RecordControlBase
     {
-        protected class SyncQueue<T> where T : class
+        /// <summary>The queue of media, emptied with Clear() as RecordControl does.</summary>
+        protected class MediaObjQueue : UnitQueue<MediaObj>
         {
-            private Queue<T> m_Queue = new Queue<T>();
-
-            public void Enqueue(T pItem)
-            {
-                lock (m_Queue)
-                {
-                    m_Queue.Enqueue(pItem);
-                }
-            }
-
-            public T Dequeue()
-            {
-                lock (m_Queue)
-                {
-                    return m_Queue.Count > 0 ? m_Queue.Dequeue() : null;
-                }
-            }
-
             public void Clear()
             {
-                lock (m_Queue)
-                {
-                    m_Queue.Clear();
-                }
+                QueueClear();
             }
         }
 
@@ -47,10 +27,10 @@ namespace ScheduleBackupControl
         protected bool m_bGoFlag = false;
         protected uint m_nMediaID = 0;
         protected bool m_bHandleMediaObj = true;
-        protected SyncQueue<MediaObj> m_MedQueue = new SyncQueue<MediaObj>();
+        protected MediaObjQueue m_MedQueue = new MediaObjQueue();
         protected MediaObj m_Objmed = null;
 
-        private SyncQueue<object> m_MsgQueue = new SyncQueue<object>();
+        private UnitQueue<object> m_MsgQueue = new UnitQueue<object>();
         private AutoResetEvent m_evtQueue = new AutoResetEvent(false);
         private volatile Thread m_MsgThread = null;
         private object m_objMsgThreadLock = new object();
@@ -95,19 +75,19 @@ namespace ScheduleBackupControl
 
         public void PushMessage(RequestObj ReqObj)
         {
-            m_MsgQueue.Enqueue(ReqObj);
+            m_MsgQueue.Push(ReqObj);
             m_evtQueue.Set();
         }
 
         public void PushMessage(EventObj EvtObj)
         {
-            m_MsgQueue.Enqueue(EvtObj);
+            m_MsgQueue.Push(EvtObj);
             m_evtQueue.Set();
         }
 
         public void PushMedobj(MediaObj MedObj)
         {
-            m_MedQueue.Enqueue(MedObj);
+            m_MedQueue.Push(MedObj);
             m_evtQueue.Set();
         }
 
@@ -133,7 +113,7 @@ namespace ScheduleBackupControl
                 pThread = m_MsgThread;
                 m_MsgThread = null;
             }
-            m_MsgQueue.Clear();
+            m_MsgQueue.QueueClear();
             m_MedQueue.Clear();
             m_evtQueue.Set();
             if (pThread != null && pThread != Thread.CurrentThread && pThread.Join(1000) == false)
@@ -146,8 +126,8 @@ namespace ScheduleBackupControl
         {
             while (m_MsgThread == Thread.CurrentThread)
             {
-                object pMsg = m_MsgQueue.Dequeue();
-                MediaObj pMedia = (pMsg == null && m_bHandleMediaObj) ? m_MedQueue.Dequeue() : null;
+                object pMsg = m_MsgQueue.Pop();
+                MediaObj pMedia = (pMsg == null && m_bHandleMediaObj) ? m_MedQueue.Pop() : null;
                 try
                 {
                     if (pMsg is RequestObj)
