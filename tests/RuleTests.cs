@@ -253,6 +253,29 @@ namespace Tests
         }
 
         [Fact]
+        public void Settings_ReadOnSeveralThreadsAtOnce_AreNeverLost()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.Write();
+                int nLost = 0;
+                Thread[] arrThread = Enumerable.Range(0, 8).Select(x => new Thread(() =>
+                {
+                    for (int i = 0; i < 2000; i++)
+                    {
+                        if (CommUtil.GetDBPath() == "")
+                        {
+                            Interlocked.Increment(ref nLost);
+                        }
+                    }
+                })).ToArray();
+                Array.ForEach(arrThread, x => x.Start());
+                Array.ForEach(arrThread, x => x.Join());
+                Assert.Equal(0, nLost);
+            }
+        }
+
+        [Fact]
         public void Config_IsReadAgainWhenTheFileChanges()
         {
             using (TestSite site = new TestSite())

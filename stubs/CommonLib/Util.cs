@@ -63,12 +63,17 @@ namespace CommonLib
     {
         private const string REG_ROOT = "Software\\SSM\\";
         private static MODEL_TYPE m_nModelType = MODEL_TYPE.NONE;
+        /// <summary>Mono's registry loses values when one key is opened and disposed on several threads at once.</summary>
+        private static object m_RegLock = new object();
 
         private static object ReadReg(string strSection, string strKey)
         {
-            using (RegistryKey pKey = Registry.CurrentUser.OpenSubKey(REG_ROOT + strSection))
+            lock (m_RegLock)
             {
-                return pKey == null ? null : pKey.GetValue(strKey);
+                using (RegistryKey pKey = Registry.CurrentUser.OpenSubKey(REG_ROOT + strSection))
+                {
+                    return pKey == null ? null : pKey.GetValue(strKey);
+                }
             }
         }
 
