@@ -19,11 +19,15 @@ namespace Tests
             return new SYSTEM_TIME(2026, 3, 1, nHour, nMinute, nSecond, 0);
         }
 
+        /// <summary>
+        /// No recording from nFromMinute to the end of nToMinute, as GetNullTimelineInfo gives it: bounded by the recorded
+        /// seconds on either side, but at the hour's edges.
+        /// </summary>
         private static ManagedSystemTime Range(int nHour, int nFromMinute, int nToMinute)
         {
             ManagedSystemTime pRange = new ManagedSystemTime();
-            pRange.StartTime = Time(nHour, nFromMinute, 0);
-            pRange.EndTime = Time(nHour, nToMinute, 59);
+            pRange.StartTime = nFromMinute == 0 ? Time(nHour, 0, 0) : Time(nHour, nFromMinute - 1, 59);
+            pRange.EndTime = nToMinute == 59 ? Time(nHour, 59, 59) : Time(nHour, nToMinute + 1, 0);
             return pRange;
         }
 

@@ -86,7 +86,7 @@ namespace Tests
                 site.Start();
                 WaitFinished(site);
 
-                Assert.Equal(new[] { site.FileName("Cam1", "100000", "100158"), site.FileName("Cam2", "110000", "110158") }, site.BackupFiles().OrderBy(x => x));
+                Assert.Equal(new[] { site.FileName("Cam1", "100000", "100159"), site.FileName("Cam2", "110000", "110159") }, site.BackupFiles().OrderBy(x => x));
                 Assert.True(File.Exists(Path.Combine(site.m_strFolder, "System", "ScheduleBackup_ProgressTTUnit.xml")));
             }
         }
@@ -304,7 +304,7 @@ namespace Tests
                 EventObj pChanged = NewEvent(EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_SETTING, TestSite.ScheduleUuid);
                 pChanged.m_lstData.Add(TestSite.NewDailySchedule(TestSite.ScheduleUuid, 12, 12));
                 site.CmsInput.OnEvent(pChanged);
-                TestSite.WaitFor(() => File.Exists(site.FileName("Cam1", "120000", "120058")), "the backup on the new schedule");
+                TestSite.WaitFor(() => File.Exists(site.FileName("Cam1", "120000", "120059")), "the backup on the new schedule");
 
                 WaitFinished(site);
                 site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SETTING, TestSite.ScheduleUuid));

@@ -97,15 +97,20 @@ namespace SBCommonLib
             AddProgressItem(pHour, tTime, tTime);
         }
 
-        /// <summary>Counts the ranges of an hour that hold no recording as done.</summary>
+        /// <summary>
+        /// Counts the ranges of an hour that hold no recording as done. GetNullTimelineInfo bounds each range by the
+        /// recorded seconds on either side of it, so only the seconds strictly inside are stored, but at the hour's edges.
+        /// </summary>
         public void SetNullDateTime(int nDateOfWeek, int nTrackID, bool bIsTodayDST, int nDST, List<ManagedSystemTime> lstNullTime)
         {
             foreach (ManagedSystemTime pNull in lstNullTime)
             {
+                SYSTEM_TIME tStart = pNull.StartTime.AddSeconds(pNull.StartTime.wMinute * 60 + pNull.StartTime.wSecond > 0 ? 1 : 0);
+                SYSTEM_TIME tEnd = pNull.EndTime.AddSeconds(pNull.EndTime.wMinute * 60 + pNull.EndTime.wSecond < 3599 ? -1 : 0);
                 DailyItem.HourlyItem pHour = GetHourlyItem(nDateOfWeek, nTrackID, pNull.StartTime.wHour, bIsTodayDST, nDST);
-                if (pHour != null && !pHour.m_lstProgressItem.Exists(x => x.dtStart == pNull.StartTime && x.dtEnd == pNull.EndTime))
+                if (pHour != null && tStart.TimeOfDay <= tEnd.TimeOfDay && !pHour.m_lstProgressItem.Exists(x => x.dtStart == tStart && x.dtEnd == tEnd))
                 {
-                    AddProgressItem(pHour, pNull.StartTime, pNull.EndTime);
+                    AddProgressItem(pHour, tStart, tEnd);
                 }
             }
         }
