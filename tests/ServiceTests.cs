@@ -52,15 +52,6 @@ namespace Tests
             }
         }
 
-        private static EventObj NewEvent(EVENT_TYPE nCommand, SUB_EVENT_TYPE nSubCommand, Guid Uuid)
-        {
-            EventObj pEvent = new EventObj();
-            pEvent.m_nCommand = nCommand;
-            pEvent.m_nSubCommand = nSubCommand;
-            pEvent.m_Uuid = Uuid;
-            return pEvent;
-        }
-
         private static void WaitFinished(TestSite site)
         {
             TestSite.WaitFor(() => site.Controls.TrueForAll(x => x.GoFlag == false), "the backup to finish");
@@ -301,14 +292,14 @@ namespace Tests
                 site.Start();
                 WaitFinished(site);
 
-                EventObj pChanged = NewEvent(EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_SETTING, TestSite.ScheduleUuid);
-                pChanged.m_lstData.Add(TestSite.NewDailySchedule(TestSite.ScheduleUuid, 12, 12));
-                site.CmsInput.OnEvent(pChanged);
+                site.m_Site.m_lstSchedule[0] = TestSite.NewDailySchedule(TestSite.ScheduleUuid, 12, 12);
+                site.SaveSite();
                 TestSite.WaitFor(() => File.Exists(site.FileName("Cam1", "120000", "120059")), "the backup on the new schedule");
 
                 WaitFinished(site);
-                site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SETTING, TestSite.ScheduleUuid));
-                Assert.All(site.Controls[0].m_lstTTUnit, x => Assert.Equal(REC_STATUS.SCHEDULE_LOST, x.m_nRecStatus));
+                site.m_Site.m_lstSchedule.Clear();
+                site.SaveSite();
+                TestSite.WaitFor(() => site.Controls[0].m_lstTTUnit.TrueForAll(x => x.m_nRecStatus == REC_STATUS.SCHEDULE_LOST), "the schedule to be lost");
                 Assert.False(site.Controls[0].GoFlag);
             }
         }
@@ -320,15 +311,32 @@ namespace Tests
             {
                 site.Start();
                 RecordControl pBefore = site.Controls[0];
-                site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_CAMERA, TestSite.Camera1Uuid));
+                site.m_Site.m_lstCamera[0].Name2 = "Gate";
+                site.SaveSite();
                 TestSite.WaitFor(() => site.Controls.Count == 1 && site.Controls[0] != pBefore, "the restart");
                 Assert.Equal(2, site.Controls[0].m_lstTTUnit.Count);
 
                 pBefore = site.Controls[0];
-                site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SYSTEM, TestSite.Camera2Uuid));
+                site.m_Site.m_lstCamera.RemoveAt(1);
+                site.SaveSite();
                 TestSite.WaitFor(() => site.Controls.Count == 1 && site.Controls[0] != pBefore, "the restart");
                 Assert.Equal(new[] { TestSite.Camera1Uuid }, site.Controls[0].m_lstTTUnit.Select(x => x.m_Camera.Uuid));
                 Assert.Equal(new[] { TestSite.Camera1Uuid }, XMLSchedule.GetSBOptionOnly().m_lstBackupList[0].m_lstCameraUuid);
+            }
+        }
+
+        [Fact]
+        public void LanguageEvent_RestartsTheServiceWithoutTheSavedProgress()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.Start();
+                WaitFinished(site);
+                RecordControl pBefore = site.Controls[0];
+                int nBackups = site.CountLog("Start Backup ");
+                site.SetRegistry("COMMON", "Language", (int)LANGUAGE_TYPE.KOREAN);
+                TestSite.WaitFor(() => site.Controls.Count == 1 && site.Controls[0] != pBefore, "the restart");
+                TestSite.WaitFor(() => site.CountLog("Start Backup ") > nBackups, "the backup anew");
             }
         }
 
@@ -338,11 +346,13 @@ namespace Tests
             using (TestSite site = new TestSite())
             {
                 site.StartWaiting();
-                site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.DEVICE_DISCONNECT, SUB_EVENT_TYPE.NONE, TestSite.RecorderUuid));
+                site.m_Site.m_lstDisconnectedRecorder.Add(TestSite.RecorderUuid);
+                site.SaveSite();
                 TestSite.WaitFor(() => SBLanguage.ConvertRecStatus(site.Controls[0].TTUnit) == "Device disconnected", "the pause");
 
                 site.HoldSearchAuthority(false);
-                site.CmsInput.OnEvent(NewEvent(EVENT_TYPE.DEVICE_CONNECT, SUB_EVENT_TYPE.NONE, TestSite.RecorderUuid));
+                site.m_Site.m_lstDisconnectedRecorder.Clear();
+                site.SaveSite();
                 TestSite.WaitFor(() => site.BackupFiles().Length == 2, "the resumed backup");
             }
         }

@@ -174,8 +174,14 @@ namespace Tests
             SetRegistry("COMMON", "Language", (int)LANGUAGE_TYPE.LANG_ENG);
             SetRegistry("COMMON", "DBPath", Path.Combine(m_strFolder, "DB"));
             SetRegistry("CMS", "SiteFile", Path.Combine(m_strFolder, "Site.xml"));
-            m_Site.Save(Path.Combine(m_strFolder, "Site.xml"));
+            SaveSite();
             XMLSchedule.SaveSBOption(m_SaveInfo);
+        }
+
+        /// <summary>Writes the site file; while the service runs, the CMS tells it what changed.</summary>
+        public void SaveSite()
+        {
+            m_Site.Save(Path.Combine(m_strFolder, "Site.xml"));
         }
 
         /// <summary>Writes the site, starts the service as the start does and waits for its record controls.</summary>

@@ -35,6 +35,8 @@ namespace DllSystemMan
         public List<ScheduleInfo> m_lstSchedule = new List<ScheduleInfo>();
         public List<SiteRecording> m_lstRecording = new List<SiteRecording>();
         public List<SiteNasShare> m_lstNasShare = new List<SiteNasShare>();
+        /// <summary>The recorders the CMS has lost the connection to.</summary>
+        public List<Guid> m_lstDisconnectedRecorder = new List<Guid>();
         /// <summary>The SSL certificate (.pfx) the CMS hands out; relative to the site file's folder.</summary>
         public string m_strCertificateFile = "";
 

@@ -1,5 +1,7 @@
 // Stand-in for the platform's DllSystemMan.SystemMan: the CMS and its recorders, answering the service's
 // requests from the site file (see SiteFile.cs) on a worker thread, and streaming recorded video as frames.
+// As the CMS tells its clients what its administrator changed, it sends the backup manager an event for each
+// change it finds in the site file, and for a change of the registry value COMMON\Language.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Xml.Serialization;
 using CommonLib;
 using CommonLib.Channels;
 using CommonLib.Control;
@@ -25,6 +28,10 @@ namespace DllSystemMan
         private Dictionary<uint, Thread> m_dicStream = new Dictionary<uint, Thread>();
         /// <summary>Search-authority holder (node uuid) by recorder uuid.</summary>
         private Dictionary<Guid, Guid> m_dicSearchHolder = new Dictionary<Guid, Guid>();
+        /// <summary>The site as last read, the write time of its file and the language, to find what changed.</summary>
+        private SiteFile m_LastSite;
+        private DateTime m_dtSiteWriteTime;
+        private int m_nLanguage;
 
         public SystemMan()
         {
@@ -48,6 +55,9 @@ namespace DllSystemMan
                 }
                 m_bRunning = true;
             }
+            m_LastSite = null;
+            m_dtSiteWriteTime = DateTime.MinValue;
+            m_nLanguage = CommUtil.GetRegIntValueEx("COMMON", "Language");
             m_thWorker = new Thread(WorkerThread);
             m_thWorker.Name = "SystemMan";
             m_thWorker.IsBackground = true;
@@ -110,22 +120,136 @@ namespace DllSystemMan
 
         private void WorkerThread()
         {
+            DateTime dtNextCheck = DateTime.MinValue;
             while (true)
             {
-                RequestObj ReqObj;
+                if (DateTime.Now >= dtNextCheck)
+                {
+                    CheckChanges();
+                    dtNextCheck = DateTime.Now.AddSeconds(1);
+                }
+                RequestObj ReqObj = null;
                 lock (m_queRequest)
                 {
-                    while (m_bRunning && m_queRequest.Count == 0)
+                    if (m_bRunning && m_queRequest.Count == 0)
                     {
-                        Monitor.Wait(m_queRequest);
+                        Monitor.Wait(m_queRequest, 1000);
                     }
                     if (m_bRunning == false)
                     {
                         return;
                     }
-                    ReqObj = m_queRequest.Dequeue();
+                    if (m_queRequest.Count > 0)
+                    {
+                        ReqObj = m_queRequest.Dequeue();
+                    }
                 }
-                HandleRequest(ReqObj);
+                if (ReqObj != null)
+                {
+                    HandleRequest(ReqObj);
+                }
+            }
+        }
+
+        /// <summary>Sends the backup manager an event for each change of the language and of the site file since the last look.</summary>
+        private void CheckChanges()
+        {
+            IManInput pInput = GetAcceptedInput(MAN_TYPE.SCHEDULE_BACKUP_MAN);
+            int nLanguage = CommUtil.GetRegIntValueEx("COMMON", "Language");
+            if (nLanguage != m_nLanguage)
+            {
+                m_nLanguage = nLanguage;
+                SendEvent(pInput, EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_CHANGED_LANGUAGE, Guid.Empty, null);
+            }
+
+            string strPath = SiteFile.GetSiteFilePath();
+            DateTime dtWriteTime = File.Exists(strPath) ? File.GetLastWriteTimeUtc(strPath) : DateTime.MinValue;
+            if (dtWriteTime == m_dtSiteWriteTime)
+            {
+                return;
+            }
+            SiteFile pSite = LoadSite();
+            if (pSite == null)
+            {
+                return;
+            }
+            SiteFile pOld = m_LastSite;
+            m_LastSite = pSite;
+            m_dtSiteWriteTime = dtWriteTime;
+            if (pOld == null)
+            {
+                return;
+            }
+
+            foreach (ScheduleInfo pSchedule in pOld.m_lstSchedule)
+            {
+                ScheduleInfo pNew = pSite.m_lstSchedule.Find(x => x.Uuid == pSchedule.Uuid);
+                if (pNew == null)
+                {
+                    SendEvent(pInput, EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SETTING, pSchedule.Uuid, null);
+                }
+                else if (ToXml(pNew) != ToXml(pSchedule))
+                {
+                    PadSchedule(pNew);
+                    SendEvent(pInput, EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_SETTING, pNew.Uuid, pNew);
+                }
+            }
+            foreach (Camera pCamera in pOld.m_lstCamera)
+            {
+                Camera pNew = pSite.m_lstCamera.Find(x => x.Uuid == pCamera.Uuid);
+                if (pNew == null)
+                {
+                    SendEvent(pInput, EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SYSTEM, pCamera.Uuid, null);
+                }
+                else if (ToXml(pNew) != ToXml(pCamera))
+                {
+                    SendEvent(pInput, EVENT_TYPE.CHANGED, SUB_EVENT_TYPE.SEC_CAMERA, pNew.Uuid, pNew);
+                }
+            }
+            foreach (Recorder pRecorder in pOld.m_lstRecorder.FindAll(x => !pSite.m_lstRecorder.Exists(y => y.Uuid == x.Uuid)))
+            {
+                SendEvent(pInput, EVENT_TYPE.DELETED, SUB_EVENT_TYPE.SEC_SYSTEM, pRecorder.Uuid, null);
+            }
+            foreach (Guid RecorderUuid in pSite.m_lstDisconnectedRecorder.Except(pOld.m_lstDisconnectedRecorder))
+            {
+                SendEvent(pInput, EVENT_TYPE.DEVICE_DISCONNECT, SUB_EVENT_TYPE.NONE, RecorderUuid, null);
+            }
+            foreach (Guid RecorderUuid in pOld.m_lstDisconnectedRecorder.Except(pSite.m_lstDisconnectedRecorder))
+            {
+                SendEvent(pInput, EVENT_TYPE.DEVICE_CONNECT, SUB_EVENT_TYPE.NONE, RecorderUuid, null);
+            }
+        }
+
+        private static string ToXml(object pObj)
+        {
+            using (StringWriter pWriter = new StringWriter())
+            {
+                new XmlSerializer(pObj.GetType()).Serialize(pWriter, pObj);
+                return pWriter.ToString();
+            }
+        }
+
+        private static void SendEvent(IManInput pInput, EVENT_TYPE nCommand, SUB_EVENT_TYPE nSubCommand, Guid Uuid, BaseObj pData)
+        {
+            if (pInput == null)
+            {
+                return;
+            }
+            EventObj EvtObj = new EventObj();
+            EvtObj.m_nCommand = nCommand;
+            EvtObj.m_nSubCommand = nSubCommand;
+            EvtObj.m_Uuid = Uuid;
+            if (pData != null)
+            {
+                EvtObj.m_lstData.Add(pData);
+            }
+            try
+            {
+                pInput.OnEvent(EvtObj);
+            }
+            catch (Exception ex)
+            {
+                PrintError("OnEvent(" + nSubCommand + " " + nCommand + ") threw: " + ex);
             }
         }
 
