@@ -191,7 +191,8 @@ namespace Tests
             SystemControl.RegisterCallBack(Log);
             m_Control = new BackupControl();
             m_Control.StartService();
-            WaitFor(() => Controls.Count == nControls && Controls.TrueForAll(x => x.TTUnit.GetScheduleInfo == null || x.TTUnit.m_nRecStatus != REC_STATUS.READY), "the record controls to start");
+            WaitFor(() => Controls.Count == nControls && Controls.TrueForAll(x => x.TTUnit.GetScheduleInfo == null || x.GoFlag ||
+                (x.TTUnit.m_nRecStatus != REC_STATUS.READY && x.TTUnit.m_nRecStatus != REC_STATUS.GO && x.TTUnit.m_nRecStatus != REC_STATUS.NONE)), "the record controls to start");
         }
 
         private void Log(string strMsg)
