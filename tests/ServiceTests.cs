@@ -305,6 +305,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ScheduleEvents_WidenedAfterTheBackupCopiesOnlyTheNewHour()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.m_Site.m_lstSchedule[0] = TestSite.NewDailySchedule(TestSite.ScheduleUuid, 10, 10);
+                site.AddRecording(TestSite.Camera1Uuid, "10:20:00", "10:20:59", RECORD_TYPE.REGULAR);
+                site.AddRecording(TestSite.Camera1Uuid, "10:50:00", "11:05:00", RECORD_TYPE.REGULAR);
+                site.List.m_lstCameraUuid.Remove(TestSite.Camera2Uuid);
+                site.Start();
+                WaitFinished(site);
+
+                site.m_Site.m_lstSchedule[0] = TestSite.NewDailySchedule(TestSite.ScheduleUuid, 10, 11);
+                site.SaveSite();
+                TestSite.WaitFor(() => site.BackupFiles().Length == 2, "the backup of the new hour");
+                WaitFinished(site);
+                Assert.Equal(new[] { site.FileName("Cam1", "100000", "105959"), site.FileName("Cam1", "110001", "110500") }, site.BackupFiles().OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void DeviceEvents_RestartTheServiceWithoutTheDeletedCamera()
         {
             using (TestSite site = new TestSite())

@@ -53,7 +53,7 @@ namespace DllSystemMan
         public static SiteFile Load()
         {
             string strPath = GetSiteFilePath();
-            using (StreamReader pReader = new StreamReader(strPath))
+            using (StreamReader pReader = new StreamReader(new FileStream(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 SiteFile pSite = (SiteFile)new XmlSerializer(typeof(SiteFile)).Deserialize(pReader);
                 pSite.m_strFolder = Path.GetDirectoryName(Path.GetFullPath(strPath));

@@ -566,13 +566,17 @@ namespace DllSystemMan
                     {
                         continue;
                     }
-                    VideoFrame pFrame = new VideoFrame();
-                    pFrame.m_tRecTime = ToSystemTime(dtTime, pRecorder);
-                    pFrame.m_pData = Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0} {1:yyyy-MM-dd HH:mm:ss}", CamUuid, dtTime));
-                    MediaObj pMedia = new MediaObj();
-                    pMedia.m_Uuid = CamUuid;
-                    pMedia.m_lstFrame.Add(pFrame);
-                    pInput.OnMedia(pMedia);
+                    // A recorder streams several frames in each second, each with that second's time.
+                    for (int nFrame = 0; nFrame < 2; nFrame++)
+                    {
+                        VideoFrame pFrame = new VideoFrame();
+                        pFrame.m_tRecTime = ToSystemTime(dtTime, pRecorder);
+                        pFrame.m_pData = Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0} {1:yyyy-MM-dd HH:mm:ss}", CamUuid, dtTime));
+                        MediaObj pMedia = new MediaObj();
+                        pMedia.m_Uuid = CamUuid;
+                        pMedia.m_lstFrame.Add(pFrame);
+                        pInput.OnMedia(pMedia);
+                    }
                 }
 
                 if (IsStreamOpen(nMediaID))

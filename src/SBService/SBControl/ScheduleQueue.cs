@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using CommonLib;
 using SBCommonLib;
 
@@ -129,7 +130,7 @@ namespace ScheduleBackupControl
 
         /// <summary>
         /// Marks each second inside a schedule range and inside a backup unit that the progress table does not hold yet.
-        /// nHour 24 is the hour a DST change repeats.
+        /// nHour 24 is the hour a DST change repeats. Takes out of lstBackupUnit each unit with no second marked.
         /// </summary>
         public void SetData(List<ManagedScheduleInfo> lstSchedule, CameraProgressTimeTableUnit pProgress, int nHour, int nDateOfWeek, int nTrackID, int nDST, bool bIsTodayDST, List<BackupUnit> lstBackupUnit)
         {
@@ -146,10 +147,16 @@ namespace ScheduleBackupControl
                 {
                     int nPos = nMinute * 60 + nSecond;
                     m_bTable[nMinute][nSecond] = lstSchedule.Exists(x => x.StartTime.Minute * 60 + x.StartTime.Second <= nPos && nPos <= x.EndTime.Minute * 60 + x.EndTime.Second)
-                        && lstBackupUnit.Exists(x => x.startRecTime.TimeOfDay <= x.startRecTime.wHour * 3600 + nPos && x.startRecTime.wHour * 3600 + nPos <= x.endRecTime.TimeOfDay)
+                        && lstBackupUnit.Exists(x => IsInUnit(x, nPos))
                         && !lstProgress.Exists(x => x.dtStart.wMinute * 60 + x.dtStart.wSecond <= nPos && nPos <= x.dtEnd.wMinute * 60 + x.dtEnd.wSecond);
                 }
             }
+            lstBackupUnit.RemoveAll(x => !Enumerable.Range(0, 3600).Any(nPos => m_bTable[nPos / 60][nPos % 60] && IsInUnit(x, nPos)));
+        }
+
+        private static bool IsInUnit(BackupUnit pUnit, int nPos)
+        {
+            return pUnit.startRecTime.TimeOfDay <= pUnit.startRecTime.wHour * 3600 + nPos && pUnit.startRecTime.wHour * 3600 + nPos <= pUnit.endRecTime.TimeOfDay;
         }
     }
 
