@@ -159,6 +159,10 @@ namespace Tests
             using (TestSite site = new TestSite())
             {
                 site.m_SaveInfo.m_bIsUseAutoDelete = true;
+                SBBackupList pGone = new SBBackupList();
+                pGone.m_nBackupListUID = 2;
+                pGone.m_strBackupLocation = Path.Combine(site.m_strFolder, "gone");
+                site.m_SaveInfo.m_lstBackupList.Insert(0, pGone);
                 site.Start();
                 string strFolder = Path.Combine(site.NasFolder, "List1", "20200101");
                 Directory.CreateDirectory(strFolder);
@@ -301,6 +305,10 @@ namespace Tests
                 site.SaveSite();
                 TestSite.WaitFor(() => site.Controls[0].m_lstTTUnit.TrueForAll(x => x.m_nRecStatus == REC_STATUS.SCHEDULE_LOST), "the schedule to be lost");
                 Assert.False(site.Controls[0].GoFlag);
+
+                site.Controls[0].TTUnit.m_ProgressTimeTable.m_ExpectMaxDt = DateTime.Now.AddMinutes(-1);
+                int nTicks = site.CountLog("타이머 돌고 있는 중");
+                TestSite.WaitFor(() => site.CountLog("타이머 돌고 있는 중") >= nTicks + 2, "the schedule timer to go on");
             }
         }
 
@@ -427,6 +435,14 @@ namespace Tests
                     Assert.Equal("SIGN", System.Text.Encoding.ASCII.GetString(pBytes, nContent, 4));
                     Assert.True(pKey.VerifyData(pBytes.Take(nContent).ToArray(), pBytes.Skip(nContent + 8).ToArray(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                 }
+            }
+            using (TestSite site = new TestSite())
+            {
+                site.List.m_bUseDigitSignature = true;
+                site.List.m_lstCameraUuid.Remove(TestSite.Camera2Uuid);
+                site.m_Site.m_strCertificateFile = "";
+                site.Start();
+                TestSite.WaitFor(() => File.Exists(site.FileName("Cam1", "100000", "100159")), "the backup without the certificate", 45);
             }
         }
 

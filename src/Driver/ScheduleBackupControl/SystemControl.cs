@@ -90,14 +90,18 @@ namespace ScheduleBackupControl
                                 continue;
                             else
                             {
-                                if (CheckFreeSpace(strPath, strNetworkPath) == true || IsValidBackupFile(fileInfo) == false)
+                                if (CheckFreeSpace(strPath, strNetworkPath) == true)
                                 {
                                     break;
+                                }
+                                if (IsValidBackupFile(fileInfo) == false)
+                                {
+                                    continue;
                                 }
                                 if (fileInfo.Extension.Equals(".sec"))
                                 {
                                     string fullName = fileInfo.FullName;
-                                    string exeFileName = fullName.Replace("sec", "exe");
+                                    string exeFileName = Path.ChangeExtension(fullName, ".exe");
                                     if (System.IO.File.Exists(exeFileName))
                                     {
                                         System.IO.File.Delete(exeFileName);
@@ -281,7 +285,7 @@ namespace ScheduleBackupControl
                                     if (fileInfo.Extension.Equals(".sec"))
                                     {
                                         string fullName = fileInfo.FullName;
-                                        string exeFileName = fullName.Replace("sec", "exe");
+                                        string exeFileName = Path.ChangeExtension(fullName, ".exe");
                                         if (File.Exists(exeFileName))
                                         {
                                             File.Delete(exeFileName);

@@ -283,6 +283,8 @@ namespace ScheduleBackupControl
         /// </summary>
         private void ConsiderSchedule()
         {
+            if (TTUnit.GetScheduleInfo == null) return;
+
             DateTime dtSchMax = TTUnit.m_ProgressTimeTable.m_ExpectMaxDt;
             DateTime dtSchMin = TTUnit.m_ProgressTimeTable.m_ExpectMinDt;
 
@@ -339,7 +341,6 @@ namespace ScheduleBackupControl
         public override void Relase()
         {
             m_bGoFlag = false;
-            if (TTUnit.GetScheduleInfo == null) return;
 
             if (m_th != null)
             {
@@ -360,8 +361,11 @@ namespace ScheduleBackupControl
                 }
             }
 
-            base.StopMsgQueue();
-            m_RecDeviceCtrl.StopBackup();
+            if (TTUnit.GetScheduleInfo != null)
+            {
+                base.StopMsgQueue();
+                m_RecDeviceCtrl.StopBackup();
+            }
             
             if (m_ScheduleTimer != null)
             {

@@ -468,7 +468,7 @@ namespace ScheduleBackupControl
 						List<BackupUnit> lstBackupUnit2 = this.TokenizingRecData(startHour, endHour, search, isDuplicateHour, isDstEndDay, nStartHour, nEndHour, ref mediaBackupUnit2, 0);
 						List<ManagedScheduleInfo> lstNullInfo2 = SystemControl.GetNullTimelineInfo(search, startHour, 0, true);
 						SystemControl.SetNullData(this.TTUnit.m_ProgressTimeTable, lstNullInfo2, startHour, currentTrackID, (int)this.TTUnit.m_CurrentDateOfweek, 0, true);
-						this.CutData(ref mediaBackupUnit, lstBackupUnit2, this.TTUnit, startHour, currentTrackID, 0, true);
+						this.CutData(ref mediaBackupUnit2, lstBackupUnit2, this.TTUnit, startHour, currentTrackID, 0, true);
 						for (int k = 0; k < lstBackupUnit2.Count; k++)
 						{
 							this.m_schedulequeue.PushBackupUnit(lstBackupUnit2[k]);
@@ -1302,7 +1302,7 @@ namespace ScheduleBackupControl
 			{
 				string certPath = CommUtil.GetDBPath();
 				certPath += "\\SSMCert_sch.pfx";
-				while (true)
+				for (int nTry = 0; nTry < 3; nTry++)
 				{
 					if (File.Exists(certPath))
 					{

@@ -80,7 +80,7 @@ namespace ScheduleBackupControl
         {
             int nRes = 0;
 
-            RequestEx(ref ReqObj, MAN_TYPE.WINDOW_MAN);
+            nRes = RequestEx(ref ReqObj, MAN_TYPE.WINDOW_MAN);
             return nRes;
 
         }
@@ -233,7 +233,10 @@ namespace ScheduleBackupControl
         DateTime m_dtTryLoginTime = new DateTime(1987, 1, 1, 1, 1, 1);
         void m_TryLoginTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            m_TryLoginTimer.Stop();
+            if (m_TryLoginTimer != null)
+            {
+                m_TryLoginTimer.Stop();
+            }
 
             if (ScheduleBackupStatus.Instance.GetStatus() == SCHEDULE_BACKUP_STATUS.FAIL)
             {
@@ -263,14 +266,17 @@ namespace ScheduleBackupControl
             {
                 m_dtTryLoginTime = new DateTime(1987, 1, 1, 1, 1, 1);
             }
-            m_TryLoginTimer.Start();
+            if (m_TryLoginTimer != null)
+            {
+                m_TryLoginTimer.Start();
+            }
         }
 
         void m_DeleteOldFileTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             m_DeleteOldFileTimer.Stop();
             DateTime dtNew = m_CurrentDateTime.AddDays(1);
-            if (dtNew.DayOfYear <= DateTime.Now.DayOfYear || m_nInit == 0)
+            if (dtNew.Date <= DateTime.Now.Date || m_nInit == 0)
             {
                 m_CurrentDateTime = DateTime.Now;
                 Request_DeleteOldFiles();
@@ -287,6 +293,10 @@ namespace ScheduleBackupControl
                 for (int i = 0; i < m_DeviceListCtrl.m_lstBackupLocation.Count; i++)
                 {
                     string strFolder = m_DeviceListCtrl.m_lstBackupLocation[i];
+                    if (System.IO.Directory.Exists(strFolder) == false)
+                    {
+                        continue;
+                    }
                     string[] strFolders = System.IO.Directory.GetDirectories(strFolder);
                     if (strFolders != null)
                     {
@@ -528,13 +538,16 @@ namespace ScheduleBackupControl
             }
             else
             {
-                for (int i = 0; i < m_ListRecControl.Count; i++)
+                lock (m_ListRecControl)
                 {
-                    List<SBStatusList> ListSBStatusList = m_ListRecControl[i].GetStatus2();
-                    for (int j = 0; j < ListSBStatusList.Count; j++)
+                    for (int i = 0; i < m_ListRecControl.Count; i++)
                     {
-                        ListSBStatusList[j].m_strLoginStatus = SBLanguage.ConvertScheduleBackupStatus(SCHEDULE_BACKUP_STATUS.TRYING);
-                        SBReq.m_SBStatusList.Add(ListSBStatusList[j]);
+                        List<SBStatusList> ListSBStatusList = m_ListRecControl[i].GetStatus2();
+                        for (int j = 0; j < ListSBStatusList.Count; j++)
+                        {
+                            ListSBStatusList[j].m_strLoginStatus = SBLanguage.ConvertScheduleBackupStatus(SCHEDULE_BACKUP_STATUS.TRYING);
+                            SBReq.m_SBStatusList.Add(ListSBStatusList[j]);
+                        }
                     }
                 }
             }
@@ -748,7 +761,7 @@ namespace ScheduleBackupControl
                     m_RestartThread.Join(2000);
                     m_RestartThread = null;
                 }
-                SBLanguage.SetLanguage(LANGUAGE_TYPE.LANG_ENG);
+                SBLanguage.SetLanguage(LANGUAGE_TYPE.DEFAULT);
                 m_RestartThread = new Thread(ReStartServieWithoutProgress);
                 m_RestartThread.Start();
                 return;

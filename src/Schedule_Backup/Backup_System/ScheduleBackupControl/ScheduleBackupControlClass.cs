@@ -246,7 +246,7 @@ namespace ScheduleBackupControl
             SBLanguage.m_strDeviceRecordEnd         = l.GetText("STRING_BACKUP_END");
             SBLanguage.m_strDeviceLoginUserConflict = l.GetText("STRING_ERROR_DEVICE_CONFLICT");
             SBLanguage.m_StrSearchAuthNotAllowed    = l.GetText("STRING_NO_SEARCH_AUTH");
-            SBLanguage.m_strNoSchedule              = l.GetText("");
+            SBLanguage.m_strNoSchedule              = l.GetText("STRING_NO_SCHEDULE");
             SBLanguage.m_strNotEnoughSpace          = l.GetText("STRING_NOT_ENOUGH_SPACE");
             SBLanguage.m_strDeviceDisconnected      = l.GetText("STRING_EVENT_DEVICE_DISCONNECT");
             SBLanguage.m_strReady                   = l.GetText("STRING_READY");
