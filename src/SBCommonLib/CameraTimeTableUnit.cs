@@ -123,7 +123,7 @@ namespace SBCommonLib
         public string m_strDateFolderName = "";
         public CameraProgressTimeTableUnit m_ProgressTimeTable = new CameraProgressTimeTableUnit();
         public TrackIDList m_nCtrlTrackID = new TrackIDList();
-        public DSTInfo m_FuckDST = new DSTInfo();
+        public DSTInfo m_DSTInfo = new DSTInfo();
         public RecordingStatusInfo m_RecordingStatus = new RecordingStatusInfo();
     }
 }

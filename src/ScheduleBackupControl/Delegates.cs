@@ -2,6 +2,6 @@ using SBCommonLib;
 
 namespace ScheduleBackupControl
 {
-    public delegate void DeleSBCallBack(SBRequest m_lstLogUnit);
+    public delegate void DeleSBCallBack(SBRequest SBReq);
 
 }

@@ -769,11 +769,11 @@ namespace ScheduleBackupControl
             m_MedQueue.Clear(); // media queue data를 모두 제거함 
             m_Objmed = null;
             m_bHandleMediaObj = true;
-            if (m_RecDeviceCtrl.m_bIsAbnormalStatus != RecordDeviceControl.RESTART_CODE.NONE) // checking meter's total data
+            if (m_RecDeviceCtrl.m_nRestartCode != RecordDeviceControl.RESTART_CODE.NONE) // checking meter's total data
             {
                 SystemControl.PrintDebug("Percent가 0과 100 사이가 아니므로 MediaClose를 시키고 GoNextBackup 호출함.");
-                RecordDeviceControl.RESTART_CODE nRestartCode = m_RecDeviceCtrl.m_bIsAbnormalStatus;
-                m_RecDeviceCtrl.m_bIsAbnormalStatus = RecordDeviceControl.RESTART_CODE.NONE; 
+                RecordDeviceControl.RESTART_CODE nRestartCode = m_RecDeviceCtrl.m_nRestartCode;
+                m_RecDeviceCtrl.m_nRestartCode = RecordDeviceControl.RESTART_CODE.NONE; 
                 
                 if (nRestartCode == RecordDeviceControl.RESTART_CODE.ABNORMAL)
                 {

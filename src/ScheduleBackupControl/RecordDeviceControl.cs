@@ -32,7 +32,7 @@ namespace ScheduleBackupControl
 
 		private IntegrateSystemTime m_Integrate = new IntegrateSystemTime();
 
-		private int TOTAL_BACKUP_UNITS;
+		private int m_nTotalBackupUnits;
 
 		public string m_strNasDrive = "";
 
@@ -58,7 +58,7 @@ namespace ScheduleBackupControl
 
 		private bool flag_CanIRecord = false;
 
-		public RESTART_CODE m_bIsAbnormalStatus;
+		public RESTART_CODE m_nRestartCode;
 
 		private CODEC_TYPE m_nAudioCodec;
 
@@ -139,14 +139,14 @@ namespace ScheduleBackupControl
 			{
 				return false;
 			}
-			if (this.m_bIsAbnormalStatus == RESTART_CODE.NAS_RESTART)
+			if (this.m_nRestartCode == RESTART_CODE.NAS_RESTART)
 			{
 				return false;
 			}
 			if (SBBackupListInfo.GetSbBackupList(this.TTUnit.m_nSBBackupListUID).m_strNasDriveIP != null && SBBackupListInfo.GetSbBackupList(this.TTUnit.m_nSBBackupListUID).m_strNasDriveIP != "")
 			{
 				this.m_MediaCheckTimer.Stop();
-				this.m_bIsAbnormalStatus = RESTART_CODE.NAS_RESTART;
+				this.m_nRestartCode = RESTART_CODE.NAS_RESTART;
 				this.Req_HandleDonotReceive();
 				Thread thread = new Thread(new ThreadStart(this.Req_MediaClose));
 				thread.Start();
@@ -441,9 +441,9 @@ namespace ScheduleBackupControl
 					if (isDuplicateHour)
 					{
 						int dstValue = SystemControl.GetDST((int)this.TTUnit.m_CurrentDateOfweek, ref this.TTUnit, this.TTUnit.m_nCtrlTrackID.GetCurrentTrackID(), startHour);
-						this.TTUnit.m_FuckDST.m_bIsTodayDST = true;
-						this.TTUnit.m_FuckDST.m_nDSTHour = startHour;
-						this.TTUnit.m_FuckDST.m_nDST = dstValue;
+						this.TTUnit.m_DSTInfo.m_bIsTodayDST = true;
+						this.TTUnit.m_DSTInfo.m_nDSTHour = startHour;
+						this.TTUnit.m_DSTInfo.m_nDST = dstValue;
 						if (dstValue == 1)
 						{
 							List<BackupUnit> lstBackupUnit = this.TokenizingRecData(startHour, endHour, search, isDuplicateHour, isDstEndDay, nStartHour, nEndHour, ref mediaBackupUnit, 1);
@@ -460,7 +460,7 @@ namespace ScheduleBackupControl
 							mediaBackupUnit.FlagDuplicateRange = true;
 							if (this.m_schedulequeue.GetQueueCount() > queueCount)
 							{
-								this.TOTAL_BACKUP_UNITS++;
+								this.m_nTotalBackupUnits++;
 								this.m_schedulequeue.m_MediaQueue.Push(mediaBackupUnit);
 							}
 						}
@@ -476,7 +476,7 @@ namespace ScheduleBackupControl
 						mediaBackupUnit2.FlagDuplicateRange = true;
 						if (this.m_schedulequeue.GetQueueCount() > queueCount)
 						{
-							this.TOTAL_BACKUP_UNITS++;
+							this.m_nTotalBackupUnits++;
 							this.m_schedulequeue.m_MediaQueue.Push(mediaBackupUnit2);
 						}
 					}
@@ -492,7 +492,7 @@ namespace ScheduleBackupControl
 						}
 						if (this.m_schedulequeue.GetQueueCount() > queueCount)
 						{
-							this.TOTAL_BACKUP_UNITS++;
+							this.m_nTotalBackupUnits++;
 							this.m_schedulequeue.m_MediaQueue.Push(mediaBackupUnit);
 						}
 					}
@@ -545,7 +545,7 @@ namespace ScheduleBackupControl
 			int i = 0;
 			SYSTEM_TIME baseTime = SYSTEM_TIME.Now;
 			this.TTUnit.m_nCtrlTrackID.GetCurrentTrackID();
-			int nDST = this.TTUnit.m_FuckDST.m_nDST;
+			int nDST = this.TTUnit.m_DSTInfo.m_nDST;
 			if (nDST == -1)
 			{
 				nDST = 1;
@@ -1238,7 +1238,7 @@ namespace ScheduleBackupControl
 				}
 				if (this.m_CurrentMediaBackupUnit.MediaStartTime.wHour == this.m_CurrentBackupUnit.startRecTime.wHour && this.m_CurrentMediaBackupUnit.m_nUID == this.m_CurrentBackupUnit.m_ParentUID && this.m_CurrentMediaBackupUnit.m_nCamUID == this.m_CurrentBackupUnit.nUID)
 				{
-					this.TOTAL_BACKUP_UNITS--;
+					this.m_nTotalBackupUnits--;
 					found = true;
 					break;
 				}
@@ -1252,9 +1252,9 @@ namespace ScheduleBackupControl
 				this.m_thBackupComplete.Start();
 				return;
 			}
-			if (this.m_CurrentMediaBackupUnit.FlagDuplicateRange && this.TTUnit.m_FuckDST.m_nDST != this.m_CurrentMediaBackupUnit.MediaStartTime.bDST && this.TTUnit.m_FuckDST.m_nDSTHour == this.m_CurrentMediaBackupUnit.MediaStartTime.wHour)
+			if (this.m_CurrentMediaBackupUnit.FlagDuplicateRange && this.TTUnit.m_DSTInfo.m_nDST != this.m_CurrentMediaBackupUnit.MediaStartTime.bDST && this.TTUnit.m_DSTInfo.m_nDSTHour == this.m_CurrentMediaBackupUnit.MediaStartTime.wHour)
 			{
-				this.TTUnit.m_FuckDST.m_nDST = this.m_CurrentMediaBackupUnit.MediaStartTime.bDST;
+				this.TTUnit.m_DSTInfo.m_nDST = this.m_CurrentMediaBackupUnit.MediaStartTime.bDST;
 			}
 			if (this.m_schedulequeue.m_nCurrentDeviceUID == Guid.Empty)
 			{
@@ -1346,7 +1346,7 @@ namespace ScheduleBackupControl
 				this.m_FileRecord.StartRecord(this.m_strBackupLocation + "\\" + this.TTUnit.m_strDateFolderName, this.m_CurrentBackupUnit.strPath, this.TTUnit.m_strDeviceName, this.m_CurrentBackupUnit.m_strCameraCHName, "", 0, 0, vCodec, aCodec, (RECORD_FILE_TYPE)SBBackupListInfo.GetSbBackupList(this.TTUnit.m_nSBBackupListUID).m_nFileBackupType, 0, trackIndex2);
 			}
 			int currentTrackID = this.TTUnit.m_nCtrlTrackID.GetCurrentTrackID();
-			this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, mediaReq.m_lstTime[0].m_tStart, this.TTUnit.m_FuckDST.m_bIsTodayDST, this.TTUnit.m_FuckDST.m_nDST);
+			this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, mediaReq.m_lstTime[0].m_tStart, this.TTUnit.m_DSTInfo.m_bIsTodayDST, this.TTUnit.m_DSTInfo.m_nDST);
 			this.Request(requestObj);
 			SystemControl.PrintDebug("Start Backup " + System.DateTime.Now);
 			this.m_MediaCheckTimer.Start();
@@ -1462,7 +1462,7 @@ namespace ScheduleBackupControl
 				if (this.m_CurrentBackupUnit != null)
 				{
 					int currentTrackID = this.TTUnit.m_nCtrlTrackID.GetCurrentTrackID();
-					this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, this.m_CurrentBackupUnit.endRecTime, this.TTUnit.m_FuckDST.m_bIsTodayDST, this.TTUnit.m_FuckDST.m_nDST);
+					this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, this.m_CurrentBackupUnit.endRecTime, this.TTUnit.m_DSTInfo.m_bIsTodayDST, this.TTUnit.m_DSTInfo.m_nDST);
 				}
 				this.SaveSuccessRecordTime();
 				bool restarted = false;
@@ -1485,9 +1485,9 @@ namespace ScheduleBackupControl
 					}
 					else
 					{
-						this.TTUnit.m_FuckDST.m_bIsTodayDST = false;
-						this.TTUnit.m_FuckDST.m_nDSTHour = -1;
-						this.TTUnit.m_FuckDST.m_nDST = 0;
+						this.TTUnit.m_DSTInfo.m_bIsTodayDST = false;
+						this.TTUnit.m_DSTInfo.m_nDSTHour = -1;
+						this.TTUnit.m_DSTInfo.m_nDST = 0;
 						this.TTUnit.m_nRecStatus = REC_STATUS.COMPLETE;
 						if (!this.IsFinished())
 						{
@@ -1563,7 +1563,7 @@ namespace ScheduleBackupControl
 
 		public int Recording(MediaObj MedObj)
 		{
-			if (this.m_bIsAbnormalStatus == RESTART_CODE.NAS_RESTART)
+			if (this.m_nRestartCode == RESTART_CODE.NAS_RESTART)
 			{
 				this.m_MediaCheckTimer.Stop();
 				return -1;
@@ -1589,9 +1589,9 @@ namespace ScheduleBackupControl
 					float f = (float)elapsedSeconds / (float)totalSeconds * 100f;
 					if (f > 100f)
 					{
-						if (this.m_bIsAbnormalStatus == RESTART_CODE.NONE)
+						if (this.m_nRestartCode == RESTART_CODE.NONE)
 						{
-							this.m_bIsAbnormalStatus = RESTART_CODE.ABNORMAL;
+							this.m_nRestartCode = RESTART_CODE.ABNORMAL;
 							Thread thread = new Thread(this.Req_MediaClose);
 							thread.Start();
 						}
@@ -1679,7 +1679,7 @@ namespace ScheduleBackupControl
 				{
 					VideoFrame videoFrame = (VideoFrame)MedObj.m_lstFrame[j];
 					int currentTrackID = this.TTUnit.m_nCtrlTrackID.GetCurrentTrackID();
-					this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, videoFrame.m_tRecTime, this.TTUnit.m_FuckDST.m_bIsTodayDST, this.TTUnit.m_FuckDST.m_nDST);
+					this.TTUnit.m_ProgressTimeTable.SetDateTime((int)this.TTUnit.m_CurrentDateOfweek, currentTrackID, videoFrame.m_tRecTime, this.TTUnit.m_DSTInfo.m_bIsTodayDST, this.TTUnit.m_DSTInfo.m_nDST);
 					resCode = (RES_CODE)this.m_FileRecord.OnMedia(MedObj.m_lstFrame[j]);
 					if (this.NASHDDRemoved(resCode))
 					{

@@ -786,7 +786,7 @@ namespace ScheduleBackupControl
                 for (int j = 0; j < 24; j++)
                 {
                     CameraProgressTimeTableUnit.DailyItem.HourlyItem temp3 = null;
-                    if ((TTUnit.m_FuckDST.m_bIsTodayDST && TTUnit.m_FuckDST.m_nDSTHour == j)
+                    if ((TTUnit.m_DSTInfo.m_bIsTodayDST && TTUnit.m_DSTInfo.m_nDSTHour == j)
                         || CheckTrackIDItem.m_DailyItem.m_lstHourlyItem.Count == 25 && CheckTrackIDItem.m_DailyItem.m_lstHourlyItem[24].m_nHour == j)
                     {
                         //StandardTime
@@ -794,7 +794,7 @@ namespace ScheduleBackupControl
                         Complete = CompareSchedule(temp3, ref TTUnit, scinfo, DateOfWeek);
                         if (Complete)
                         {
-                            TTUnit.m_FuckDST.m_nDST = 1;
+                            TTUnit.m_DSTInfo.m_nDST = 1;
                             break;
                         }
 
@@ -804,7 +804,7 @@ namespace ScheduleBackupControl
                         Complete = CompareSchedule(temp3, ref TTUnit, scinfo, DateOfWeek);
                         if (Complete)
                         {
-                            TTUnit.m_FuckDST.m_nDST = 0;
+                            TTUnit.m_DSTInfo.m_nDST = 0;
                             break;
                         }
                     }
