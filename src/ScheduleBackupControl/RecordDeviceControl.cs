@@ -573,7 +573,7 @@ namespace ScheduleBackupControl
 					backupUnit.nUID = Search.m_lstRecData[i].m_CamUuid;
 					backupUnit.m_strCameraCHName = this.TTUnit.m_Camera.Name;
 					mediabackupunit.MediaStartTime = backupUnit.startRecTime;
-					mediabackupunit.m_nTotalBackupUnitTime = (mediabackupunit.m_nTotalBackupUnitTime = Convert.ToUInt32(mediabackupunit.MediaEndTime.TimeOfDay - backupUnit.startRecTime.TimeOfDay));
+					mediabackupunit.m_nTotalBackupUnitTime = Convert.ToUInt32(mediabackupunit.MediaEndTime.TimeOfDay - backupUnit.startRecTime.TimeOfDay);
 					if (FlagDST)
 					{
 						if (Search.m_lstRecData[i].m_tEnd.wHour >= et_hour)
@@ -675,8 +675,6 @@ namespace ScheduleBackupControl
 				SystemControl.PrintDebug("<!-- Set Queue Finished: Find == TRUE -->");
 				if (backupUnit != null)
 				{
-					long ticks = backupUnit.endRecTime.Ticks;
-					long ticks2 = backupUnit.startRecTime.Ticks;
 					result.Add(backupUnit);
 				}
 				return result;
@@ -686,8 +684,6 @@ namespace ScheduleBackupControl
 				SystemControl.PrintDebug("<!-- Set Queue Finished: cnt == Search.m_lstRecData.Count && Find == false -->");
 				if (backupUnit != null)
 				{
-					long ticks3 = backupUnit.endRecTime.Ticks;
-					long ticks4 = backupUnit.startRecTime.Ticks;
 					result.Add(backupUnit);
 				}
 				return result;
@@ -699,8 +695,6 @@ namespace ScheduleBackupControl
 				{
 					if (backupUnit != null)
 					{
-						long ticks5 = backupUnit.endRecTime.Ticks;
-						long ticks6 = backupUnit.startRecTime.Ticks;
 						result.Add(backupUnit);
 						backupUnit = null;
 					}
@@ -729,8 +723,6 @@ namespace ScheduleBackupControl
 					}
 					else
 					{
-						long ticks7 = backupUnit.endRecTime.Ticks;
-						long ticks8 = backupUnit.startRecTime.Ticks;
 						result.Add(backupUnit);
 						backupUnit = new BackupUnit();
 						backupUnit.startRecTime = Search.m_lstRecData[j].m_tStart;
@@ -748,8 +740,6 @@ namespace ScheduleBackupControl
 						backupUnit.endRecTime = new SYSTEM_TIME(Search.m_lstRecData[j].m_tEnd.wYear, Search.m_lstRecData[j].m_tEnd.wMonth, Search.m_lstRecData[j].m_tEnd.wDay, et_hour, 0, 0, bDST);
 						break;
 					}
-					long ticks9 = backupUnit.endRecTime.Ticks;
-					long ticks10 = backupUnit.startRecTime.Ticks;
 					result.Add(backupUnit);
 					backupUnit = new BackupUnit();
 					backupUnit.startRecTime = Search.m_lstRecData[j].m_tStart;
@@ -769,8 +759,6 @@ namespace ScheduleBackupControl
 			}
 			if (backupUnit != null)
 			{
-				long ticks11 = backupUnit.endRecTime.Ticks;
-				long ticks12 = backupUnit.startRecTime.Ticks;
 				result.Add(backupUnit);
 			}
 			SystemControl.PrintDebug("<!-- Set Queue Finished: Normal Status-->");
@@ -789,7 +777,7 @@ namespace ScheduleBackupControl
 					DateTime dt = SystemControl.CalculateSomeDateTime_WeeklySchedule((int)TTUnit.m_CurrentDateOfweek, startDateOfWeek);
 					DateTime now = System.DateTime.Now;
 					TimeSpan timeSpan = dt - now;
-					nIntervalDay = (double)timeSpan.Days;
+					nIntervalDay = timeSpan.Days;
 				}
 				else
 				{
@@ -1610,19 +1598,19 @@ namespace ScheduleBackupControl
 					{
 						if (m_tRecTime.bDST == 0)
 						{
-							if (!this.m_schedulequeue.m_CanIRecord[24].m_bTable[(int)m_tRecTime.wMinute][(int)m_tRecTime.wSecond])
+							if (!this.m_schedulequeue.m_CanIRecord[24].m_bTable[m_tRecTime.wMinute][m_tRecTime.wSecond])
 							{
 								this.flag_CanIRecord = false;
 								return 0;
 							}
 						}
-						else if (!this.m_schedulequeue.m_CanIRecord[(int)m_tRecTime.wHour].m_bTable[(int)m_tRecTime.wMinute][(int)m_tRecTime.wSecond])
+						else if (!this.m_schedulequeue.m_CanIRecord[m_tRecTime.wHour].m_bTable[m_tRecTime.wMinute][m_tRecTime.wSecond])
 						{
 							this.flag_CanIRecord = false;
 							return 0;
 						}
 					}
-					else if (!this.m_schedulequeue.m_CanIRecord[(int)m_tRecTime.wHour].m_bTable[(int)m_tRecTime.wMinute][(int)m_tRecTime.wSecond])
+					else if (!this.m_schedulequeue.m_CanIRecord[m_tRecTime.wHour].m_bTable[m_tRecTime.wMinute][m_tRecTime.wSecond])
 					{
 						this.flag_CanIRecord = false;
 						return 0;

@@ -710,7 +710,7 @@ namespace ScheduleBackupControl
         {
             if (scinfo.m_nTimeCycle == ScheduleInfo.TIME_CYCLE.DAILY)
             {
-                ReScheduleDaily(scinfo, ref TTUnit, (int)0);
+                ReScheduleDaily(scinfo, ref TTUnit, 0);
             }
             else if (scinfo.m_nTimeCycle == ScheduleInfo.TIME_CYCLE.WEEKLY)
             {
@@ -724,13 +724,13 @@ namespace ScheduleBackupControl
             {
                 //오늘 날짜만 체크하면 됩니다.
                 TTUnit.m_CurrentDateOfweek = DATE_OF_WEEK.SUNDAY; //항상 일요일.
-                ReScheduleDaily(scinfo, ref TTUnit, (int)0);
+                ReScheduleDaily(scinfo, ref TTUnit, 0);
             }
         }
 
         private static bool ReScheduleHoliday(ScheduleInfo scinfo, ref CameraTimeTableUnit TTUnit)
         {
-            return ReScheduleDaily(scinfo,ref TTUnit,(int)0);
+            return ReScheduleDaily(scinfo,ref TTUnit,0);
         }
 
         public static int GetDST(int DateOfWeek, ref CameraTimeTableUnit TTUnit, int nTrackID, int nHour)
@@ -750,7 +750,7 @@ namespace ScheduleBackupControl
             {
                 DateTime dt = CalculateSomeDateTime_WeeklySchedule((int)TTUnit.m_CurrentDateOfweek, (int)SBCommonLib.SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID).m_nStartDateOfWeek);
                 TimeSpan TimeSpanTemp = dt - DateTime.Now;
-                Mindt = (double)TimeSpanTemp.Days;
+                Mindt = TimeSpanTemp.Days;
             }
             else
             {
@@ -868,7 +868,7 @@ namespace ScheduleBackupControl
                 DateTime result2;
                 result = CalculateSomeDateTime_WeeklySchedule((int)TTUnit.m_CurrentDateOfweek, (int)SBCommonLib.SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID).m_nStartDateOfWeek);
                 TimeSpan TimeSpanTemp = result - DateTime.Now;
-                double mindt = (double)TimeSpanTemp.Days;
+                double mindt = TimeSpanTemp.Days;
                 if (IsHolidaySomeDay(mindt, out result2) == true)
                 {
                     Complete = ReScheduleDaily(SBCommonLib.HolidayScheduleInfo.GetHolidayScheduleInfo, ref TTUnit, CurrentDateOfWeek);
@@ -886,7 +886,7 @@ namespace ScheduleBackupControl
         }
         public static bool ReScheduleWeekly(ScheduleInfo scinfo, ref CameraTimeTableUnit TTUnit)
         {
-            if (SBCommonLib.SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID).m_nStartDateOfWeek == (uint)7) //안돌도록 처리.
+            if (SBCommonLib.SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID).m_nStartDateOfWeek == (uint)DATE_OF_WEEK.NONE) //안돌도록 처리.
             {
                 for (int i = 0; i < 24; i++)
                 {
@@ -928,7 +928,7 @@ namespace ScheduleBackupControl
                     DateTime result2;
                     result = CalculateSomeDateTime_WeeklySchedule(lstWeekDays[i], (int)SBCommonLib.SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID).m_nStartDateOfWeek);
                     TimeSpan TimeSpanTemp = result - DateTime.Now;
-                    double mindt = (double)TimeSpanTemp.Days;
+                    double mindt = TimeSpanTemp.Days;
                     if (IsHolidaySomeDay(mindt, out result2) == true)
                     {
                         Complete = ReScheduleDaily(SBCommonLib.HolidayScheduleInfo.GetHolidayScheduleInfo, ref TTUnit, lstWeekDays[i]);
