@@ -105,7 +105,7 @@ namespace Tests
                 StopMsgQueue();
             }
 
-            public override void Relase()
+            public override void Release()
             {
             }
 

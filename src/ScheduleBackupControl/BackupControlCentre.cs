@@ -187,7 +187,7 @@ namespace ScheduleBackupControl
         {
             CommUtil.SetModelType(MODEL_TYPE.XN_4CH);
 
-            m_BackupManager = new BackupCenterManager(Response_From_BackupManager, Event_From_BackupManager, Media_From_BackupManaer);
+            m_BackupManager = new BackupCenterManager(Response_From_BackupManager, Event_From_BackupManager, Media_From_BackupManager);
             m_DataMan = new DataMan();
             m_SystemMan = new SystemMan();
             m_MediaMan = new MediaMan();
@@ -428,7 +428,7 @@ namespace ScheduleBackupControl
             {
                 for (int i = 0; i < m_ListRecControl.Count; i++)
                 {
-                    m_ListRecControl[i].Relase();
+                    m_ListRecControl[i].Release();
                     m_ListRecControl.RemoveAt(i);
                     i--;
                     Thread.Sleep(1);
@@ -712,7 +712,7 @@ namespace ScheduleBackupControl
             }
         }
 
-        void Media_From_BackupManaer(MediaObj obj)
+        void Media_From_BackupManager(MediaObj obj)
         {
             for (int i = 0; i < m_ListRecControl.Count; i++)
             {
@@ -762,7 +762,7 @@ namespace ScheduleBackupControl
                     m_RestartThread = null;
                 }
                 SBLanguage.SetLanguage(LANGUAGE_TYPE.DEFAULT);
-                m_RestartThread = new Thread(ReStartServieWithoutProgress);
+                m_RestartThread = new Thread(ReStartServiceWithoutProgress);
                 m_RestartThread.Start();
                 return;
             }
@@ -823,7 +823,7 @@ namespace ScheduleBackupControl
             StartBackupService();
         }
 
-        void ReStartServieWithoutProgress()
+        void ReStartServiceWithoutProgress()
         {
             Thread.Sleep(3000);
             StopBackupService();

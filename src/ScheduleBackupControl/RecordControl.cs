@@ -247,7 +247,7 @@ namespace ScheduleBackupControl
             return lstStatus;
         }
 
-        private void Resetprogress(bool bResetExpectDt)
+        private void ResetProgress(bool bResetExpectDt)
         {
             SBBackupList pBackUpList = SBBackupListInfo.GetSbBackupList(TTUnit.m_nSBBackupListUID);
             for (int idxCam = 0; idxCam < m_lstTTUnit.Count; idxCam++)
@@ -295,14 +295,14 @@ namespace ScheduleBackupControl
 
                 if (TTUnit.m_nRecStatus == REC_STATUS.FINISHED || TTUnit.m_nRecStatus == REC_STATUS.SCHEDULE_WAIT)
                 {
-                    Resetprogress(true);
+                    ResetProgress(true);
                     Thread.Sleep(3 * 1000); // for accurate start time    
                     RequestObj ReqObj = new RequestObj(REQ_TYPE.RESET_RECORD);
                     D_Request(ReqObj); // metero status update
                 }
                 else
                 {
-                    Resetprogress(true);
+                    ResetProgress(true);
 
                     Thread.Sleep(3 * 1000); // for accurate start time    
                     TTUnit.m_nRecStatus = REC_STATUS.RUNNING;
@@ -338,7 +338,7 @@ namespace ScheduleBackupControl
             m_RecDeviceCtrl.StopBackup();
         }
 
-        public override void Relase()
+        public override void Release()
         {
             m_bGoFlag = false;
 
@@ -570,7 +570,7 @@ namespace ScheduleBackupControl
 
         private void FinishRecordControl()
         {
-            m_RecDeviceCtrl.Req_RelaseSearchAuth();
+            m_RecDeviceCtrl.Req_ReleaseSearchAuth();
             StopService();
             TTUnit.m_nRecStatus = REC_STATUS.FINISHED;
             D_Request(new RequestObj(REQ_TYPE.FINISH_RECORD));
@@ -653,7 +653,7 @@ namespace ScheduleBackupControl
 
             switch (ResObj.m_nCommand)
             {
-                case REQ_TYPE.DEVICE_CONNECT: SystemControl.PrintDebug("Step1. 연결됨." + TTUnit.m_strDeviceName); Res_DeivceConnect(ResObj); break;
+                case REQ_TYPE.DEVICE_CONNECT: SystemControl.PrintDebug("Step1. 연결됨." + TTUnit.m_strDeviceName); Res_DeviceConnect(ResObj); break;
                 case REQ_TYPE.SEARCH_AUTH: 
                     {
                         if (ResObj.m_nSubCommand == SUB_REQ_TYPE.RELEASE)
@@ -705,7 +705,7 @@ namespace ScheduleBackupControl
             }
         }
 
-        private void Res_DeivceConnect(RequestObj ResObj)
+        private void Res_DeviceConnect(RequestObj ResObj)
         {
             if (ResObj.m_nResCode == RES_CODE.SUCCESS)
             {

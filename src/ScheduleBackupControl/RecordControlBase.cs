@@ -161,7 +161,7 @@ namespace ScheduleBackupControl
 
         public abstract void StartService();
         public abstract void StopService();
-        public abstract void Relase();
+        public abstract void Release();
         protected abstract void OnResponse(RequestObj ResObj);
         protected abstract void OnEvent(EventObj EvtObj);
         protected abstract int OnMedia(MediaObj MedObj);

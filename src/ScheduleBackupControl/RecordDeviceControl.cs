@@ -197,7 +197,7 @@ namespace ScheduleBackupControl
 			this.TTUnit.m_nRecStatus = REC_STATUS.WAIT;
 		}
 
-		private RES_CODE Req_DigitalSigniture()
+		private RES_CODE Req_DigitalSignature()
 		{
 			RequestObj requestObj = new RequestObj();
 			CommonLib.Control.FileManageCtrl fileManageCtrl = new CommonLib.Control.FileManageCtrl();
@@ -232,7 +232,7 @@ namespace ScheduleBackupControl
 			}
 		}
 
-		public void Req_RelaseSearchAuth()
+		public void Req_ReleaseSearchAuth()
 		{
 			RequestObj requestObj = new RequestObj(REQ_TYPE.SET);
 			requestObj.m_nSubCommand = SUB_REQ_TYPE.RELEASE_SEARCH_AUTHORITY;
@@ -961,7 +961,7 @@ namespace ScheduleBackupControl
 				if (adjustmentRules.Length > 0)
 				{
 					TimeZoneInfo.TransitionTime daylightTransitionEnd = adjustmentRules[0].DaylightTransitionEnd;
-					result = SystemControl.convert_time_dayofeweek(nYear, daylightTransitionEnd.Month, daylightTransitionEnd.Week, Convert.ToInt32(daylightTransitionEnd.DayOfWeek), daylightTransitionEnd.TimeOfDay.Hour, daylightTransitionEnd.TimeOfDay.Minute);
+					result = SystemControl.convert_time_dayofweek(nYear, daylightTransitionEnd.Month, daylightTransitionEnd.Week, Convert.ToInt32(daylightTransitionEnd.DayOfWeek), daylightTransitionEnd.TimeOfDay.Hour, daylightTransitionEnd.TimeOfDay.Minute);
 				}
 			}
 			return result;
@@ -983,7 +983,7 @@ namespace ScheduleBackupControl
 				if (adjustmentRules.Length > 0)
 				{
 					TimeZoneInfo.TransitionTime daylightTransitionStart = adjustmentRules[0].DaylightTransitionStart;
-					result = SystemControl.convert_time_dayofeweek(nYear, daylightTransitionStart.Month, daylightTransitionStart.Week, Convert.ToInt32(daylightTransitionStart.DayOfWeek), daylightTransitionStart.TimeOfDay.Hour, daylightTransitionStart.TimeOfDay.Minute);
+					result = SystemControl.convert_time_dayofweek(nYear, daylightTransitionStart.Month, daylightTransitionStart.Week, Convert.ToInt32(daylightTransitionStart.DayOfWeek), daylightTransitionStart.TimeOfDay.Hour, daylightTransitionStart.TimeOfDay.Minute);
 				}
 			}
 			return result;
@@ -1124,10 +1124,10 @@ namespace ScheduleBackupControl
 			this.TTUnit.m_nRecStatus = REC_STATUS.NO_HDD_9;
 			string backupLocation = SBBackupListInfo.GetBackupLocation(this.TTUnit, false, 0.0);
 			string nasIp = SBBackupListInfo.GetSbBackupList(this.TTUnit.m_nSBBackupListUID).m_strNasDriveIP;
-			string currentDrvie = backupLocation.Substring(0, 2);
+			string currentDrive = backupLocation.Substring(0, 2);
 			this.m_strBackupLocation = backupLocation;
 			List<string> scsiDrives = SystemControl.GetCurrentSCSIDrive();
-			if (!scsiDrives.Contains(currentDrvie))
+			if (!scsiDrives.Contains(currentDrive))
 			{
 				SystemControl.PrintDebug("scsi 드라이브 목록에 없다. nas 장비라면 만들준비를 하자 " + backupLocation + " " + this.TTUnit.m_strDeviceName + " strIP= " + nasIp);
 				if (nasIp == "")
@@ -1144,7 +1144,7 @@ namespace ScheduleBackupControl
 				SystemControl.PrintDebug("Create New NAS Drive " + backupLocation + " " + this.TTUnit.m_strDeviceName);
 			}
 			List<string> networkDrive = NasCtrlClass.GetNetworkDrive();
-			if (networkDrive.Contains(currentDrvie))
+			if (networkDrive.Contains(currentDrive))
 			{
 				this.m_strBackupLocation = this.GetIPHostPath(backupLocation, nasIp);
 			}
@@ -1296,7 +1296,7 @@ namespace ScheduleBackupControl
 					{
 						break;
 					}
-					this.Req_DigitalSigniture();
+					this.Req_DigitalSignature();
 					Thread.Sleep(5000);
 				}
 				if (File.Exists(certPath))
@@ -1377,7 +1377,7 @@ namespace ScheduleBackupControl
 			this.m_strNasDrive = "";
 			try
 			{
-				this.Req_RelaseSearchAuth();
+				this.Req_ReleaseSearchAuth();
 			}
 			catch
 			{

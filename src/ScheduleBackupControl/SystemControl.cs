@@ -323,7 +323,7 @@ namespace ScheduleBackupControl
                     //Holiday mode1 Holiday 설정 모드. ex)11월 넷째주 일요일을 비교.
                     if (scHoliday.m_lstScheduleDay[i].m_nMonth != 0 && scHoliday.m_lstScheduleDay[i].m_nDayofWeek != 0 && scHoliday.m_lstScheduleDay[i].m_nWeek != 0)
                     {
-                        SYSTEM_TIME time_temp = convert_time_dayofeweek(compareDt.Year, (int)scHoliday.m_lstScheduleDay[i].m_nMonth, (int)scHoliday.m_lstScheduleDay[i].m_nWeek, (int)scHoliday.m_lstScheduleDay[i].m_nDayofWeek, compareDt.Hour, 0);
+                        SYSTEM_TIME time_temp = convert_time_dayofweek(compareDt.Year, (int)scHoliday.m_lstScheduleDay[i].m_nMonth, (int)scHoliday.m_lstScheduleDay[i].m_nWeek, (int)scHoliday.m_lstScheduleDay[i].m_nDayofWeek, compareDt.Hour, 0);
                         if ((int)time_temp.wMonth == compareDt.Month && (int)time_temp.wDay == compareDt.Day)
                         {
                             result = new DateTime((int)time_temp.wYear, (int)time_temp.wMonth, (int)time_temp.wDay, (int)time_temp.wHour, (int)time_temp.wMinute, (int)time_temp.wSecond);
@@ -1289,7 +1289,7 @@ namespace ScheduleBackupControl
             return DriveLabels;
         }
 
-        public static SYSTEM_TIME convert_time_dayofeweek(int year, int month, int week, int dayofweek, int hour, int min)
+        public static SYSTEM_TIME convert_time_dayofweek(int year, int month, int week, int dayofweek, int hour, int min)
         {
             SYSTEM_TIME Time = new SYSTEM_TIME(year, month, 1, 0, 0, 0, 1);
             int startDayOfWeek;
